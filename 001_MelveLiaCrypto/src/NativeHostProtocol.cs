@@ -207,8 +207,13 @@ public static class NativeHostProtocol
         LoginEntry? changes = null;
         if (draft.Change is not null && (changes = Login(state, draft.Change)) is null) return ErrorJson("no login");
 
-        // Reserved in the vault without its password, which waits here until the sign-up is done.
-        var reserved = new LoginEntry { Id = Guid.NewGuid().ToString(), Kind = "empty", Title = draft.Title, Url = draft.Origin };
+        // Kept in the vault as a login holding the password, with the extension's note that finishing the sign-up drops;
+        // the draft waits here too until then.
+        var reserved = new LoginEntry
+        {
+            Id = Guid.NewGuid().ToString(), Title = draft.Title, Url = draft.Origin, Password = draft.Password,
+            Notes = draft.Changes ?? "",
+        };
         if (state.Drafts is null || state.SaveDraft?.Invoke(reserved, changes) != true) return Done("saveDraft", false);
         state.Drafts.Add(reserved.Id, draft.Origin, draft.Password, draft.Changes);
         return Json("saveDraft", new JsonObject { ["ok"] = true, ["id"] = reserved.Id });

@@ -5,7 +5,7 @@ namespace MelveLia.Tests.Crypto;
 public sealed class PasswordVaultTests : IDisposable
 {
     // The caller's keystore: the app hands in DPAPI or Windows Hello; this one keeps a key in memory.
-    private sealed class TestKeystore : IDeviceKeystore
+    internal sealed class TestKeystore : IDeviceKeystore
     {
         private readonly byte[] _key = System.Security.Cryptography.RandomNumberGenerator.GetBytes(32);
         public byte[] Wrap(byte[] secret) => System.Text.Encoding.ASCII.GetBytes(Dkp2.Seal(_key, secret, [1]));

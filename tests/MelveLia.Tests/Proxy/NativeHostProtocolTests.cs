@@ -1,10 +1,15 @@
 using System.Text.Json.Nodes;
 using MelveLia.Crypto;
+using MelveLia.Tests.Crypto;
 
 namespace MelveLia.Tests.Proxy;
 
-public sealed class NativeHostProtocolTests
+public sealed class NativeHostProtocolTests : IDisposable
 {
+    private readonly string _dir = Directory.CreateTempSubdirectory("melvelia-drafts-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
     private static readonly LoginEntry Shop = new()
     {
         Id = "shop", Title = "Shop", Username = "ann", Password = "pw1", Url = "https://www.shop.example",
@@ -47,31 +52,59 @@ public sealed class NativeHostProtocolTests
         Assert.Single(used);
     }
 
-    [Fact]
-    public void ADraftParksItsPasswordUntilTheSignUpIsFinished()
+    // The app's joining (NativeHostServer.CurrentState, VaultController's *FromBrowser): the vault's logins read
+    // anew for each request, the drafts kept between them.
+    private async Task<(PasswordVault Vault, Func<string, JsonNode> Serve)> BrowserOnVaultAsync()
     {
+        var vault = new PasswordVault(_dir, new PasswordVaultTests.TestKeystore(), kdfIterations: 1_000);
+        await vault.CreateAsync("correct horse battery".ToCharArray());
+        await vault.UpsertAsync(Shop);
         var drafts = new NativeHostDrafts();
-        LoginEntry? reserved = null;
-        (string? Password, string Username)? finished = null;
-        var state = new NativeHostState
+        return (vault, json => JsonNode.Parse(NativeHostProtocol.Handle(json, new NativeHostState
         {
-            AppRunning = true, Unlocked = true, Drafts = drafts,
-            SaveDraft = (entry, _) => (reserved = entry).Password == "",
-            FinishDraft = (draft, username, _) => (finished = (draft.Password, username)) is not null,
-        };
+            AppRunning = true, Unlocked = true, Entries = vault.ListAsync().Result, Drafts = drafts,
+            SaveDraft = (entry, _) => vault.UpsertAsync(entry).Result is not null,
+            FinishDraft = (d, username, note) => vault.FinishDraftAsync(d.Id, d.Password, username, note).Result is not null,
+            ChangeFromDraft = (d, login) => vault.ChangeFromDraftAsync(login.Id, d.Id, d.Password).Result is not null,
+            DiscardDraft = d => vault.DiscardDraftAsync(d.Id, d.Password).Result,
+        }))!);
+    }
 
-        string id = (string)JsonNode.Parse(NativeHostProtocol.Handle(
-            """{"type":"saveDraft","origin":"https://shop.example/join","password":"s3cret"}""", state))!["id"]!;
-        Assert.Equal(reserved!.Id, id);
-        Assert.Equal("empty", reserved.Kind);
+    [Fact]
+    public async Task ASuggestedPasswordIsKeptAsALoginUntilTheSignUpIsFinished()
+    {
+        var (vault, serve) = await BrowserOnVaultAsync();
+        string id = (string)serve("""
+            {"type":"saveDraft","origin":"https://join.example/new","title":"Join","password":"s3cret","changes":"signing up"}
+            """)["id"]!;
+        var kept = (await vault.GetAsync(id))!;
+        Assert.Equal((true, "s3cret", "https://join.example", "signing up"), (kept.IsLogin, kept.Password, kept.Url, kept.Notes));
 
-        string asked = NativeHostProtocol.Handle($$"""{"type":"draft","id":"{{id}}","origin":"https://shop.example"}""", state);
-        Assert.Equal("s3cret", (string?)JsonNode.Parse(asked)!["password"]);
-        Assert.Equal(NativeHostProtocol.ErrorJson("no draft"),
-            NativeHostProtocol.Handle($$"""{"type":"draft","id":"{{id}}","origin":"https://other.example"}""", state));
+        string draft = $$"""{"type":"draft","id":"{{id}}","origin":"https://join.example"}""";
+        Assert.Equal("s3cret", (string?)serve(draft)["password"]);
+        Assert.Equal("no draft", (string?)serve(draft.Replace("join.example", "other.example"))["error"]);
 
-        NativeHostProtocol.Handle($$"""{"type":"finishDraft","id":"{{id}}","origin":"https://shop.example","username":"ann"}""", state);
-        Assert.Equal(("s3cret", "ann"), finished);
-        Assert.Equal(0, drafts.Count);
+        Assert.True((bool)serve($$"""
+            {"type":"finishDraft","id":"{{id}}","origin":"https://join.example","username":"ann","note":"signing up"}
+            """)["ok"]!);
+        var finished = (await vault.GetAsync(id))!;
+        Assert.Equal(("ann", "s3cret", ""), (finished.Username, finished.Password, finished.Notes));
+        Assert.Equal("no draft", (string?)serve(draft)["error"]);
+    }
+
+    [Fact]
+    public async Task ADraftChangesTheChosenLoginOrIsDiscardedIntoTheBin()
+    {
+        var (vault, serve) = await BrowserOnVaultAsync();
+        string save = """{"type":"saveDraft","origin":"https://www.shop.example","password":"s3cret","change":"shop"}""";
+        string changed = (string)serve(save)["id"]!;
+        Assert.True((bool)serve($$"""
+            {"type":"changeFromDraft","id":"{{changed}}","origin":"https://www.shop.example","login":"shop"}
+            """)["ok"]!);
+        Assert.Equal("s3cret", (await vault.GetAsync("shop"))!.Password);
+
+        string discarded = (string)serve(save)["id"]!;
+        Assert.True((bool)serve($$"""{"type":"discardDraft","id":"{{discarded}}","origin":"https://www.shop.example"}""")["ok"]!);
+        Assert.Equal(new[] { changed, discarded }.Order(), (await vault.ListDeletedAsync()).Select(e => e.Id).Order());
     }
 }
