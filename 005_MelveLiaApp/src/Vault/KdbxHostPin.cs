@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Text;
@@ -23,7 +24,7 @@ internal static class KdbxHostPin
     public const string HostFileName = "melvelia-kdbx.exe";
 
     // The SHA-256 of the helper this build ships with.
-    private static string Expected() => "F7D9F000C5F6F78E244AC8E266DBCA1AF046D8A032202C04D640CD174F7CE580"
+    internal static string Expected() => (typeof(KdbxHostPin).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().FirstOrDefault(a => a.Key == "KdbxHostSha256")?.Value ?? "")
         .Trim().ToLowerInvariant();
 
     public static string? Problem()

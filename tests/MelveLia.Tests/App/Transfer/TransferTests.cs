@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using MelveLia.App.Vault;
@@ -17,6 +18,16 @@ public class TransferTests
     private static ImportReport Import(Helper host, string path, string password) =>
         KdbxHostImport.Run(host.Process.StandardInput.BaseStream, host.Process.StandardOutput.BaseStream,
             new KdbxOpenRequest(path, password), CancellationToken.None);
+
+    [Fact]
+    public void TheAppsBuildPutsItsHelpersBesideItAndPinsTheKdbxHostItPutThere()
+    {
+        // MelveLia.App's output folder, in this test's configuration and framework.
+        string app = AppContext.BaseDirectory.Replace(Path.Combine("tests", "MelveLia.Tests"), "005_MelveLiaApp");
+        Assert.All(new[] { "melvelia-proxy.exe", "melvelia-update-splash.exe" }, exe => Assert.True(File.Exists(Path.Combine(app, exe)), exe));
+        using var host = File.OpenRead(Path.Combine(app, KdbxHostPin.HostFileName));
+        Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(host)), KdbxHostPin.Expected());
+    }
 
     [Fact]
     public void KdbxImportsThenExportsADatabaseThatImportsBack()
