@@ -87,6 +87,13 @@ public static class ItemEdit
     }
 
     /// <summary>
+    /// What the notes box comes out of a save as — the version being edited when the box holds the same
+    /// text with line breaks compared as one (a text box keeps a line break as "\r").
+    /// </summary>
+    public static string FormNotes(string opened, string box) =>
+        string.Equals(opened.ReplaceLineEndings(), box.ReplaceLineEndings(), StringComparison.Ordinal) ? opened : box;
+
+    /// <summary>
     /// Whether opening this window would lose data when saved — the custom fields the vault
     /// could not make sense of, which a save would write back as nothing.
     /// </summary>

@@ -251,6 +251,7 @@ public sealed partial class VaultPage : Page
         }
         var editingWasHere = _inEditor && FocusIsIn(_edit);
         _inEditor = false;
+        if (Vault.Editing == null) _edit.Forget();
         Microsoft.UI.Xaml.FrameworkElement pane;
         if (Vault.Selected != null) { pane = _detail; Show(_detail); _detail.Bind(); }
         else                        { pane = _empty;  Show(_empty);  _empty.Bind();  }

@@ -24,6 +24,9 @@ public sealed partial class EntryEditView : UserControl
     public EntryEditView()
     {
         InitializeComponent();
+        NewerFieldsText.Text = OrganizeTitles.NewerFields;
+        PasswordEditor.ForeignWriteDetected += OnForeignWrite;
+        TotpEditor.ForeignWriteDetected += OnForeignWrite;
     }
 
     /// <summary>How the page leaves the editor (its discard guard); Cancel goes through it.</summary>
@@ -31,6 +34,9 @@ public sealed partial class EntryEditView : UserControl
 
     /// <summary>Whether the form differs from the version it opened.</summary>
     public bool IsDirty => _opened is not null && Build() != _opened;
+
+    /// <summary>The editor was left: opening it again fills the form from the item, the same one too.</summary>
+    public void Forget() => _opened = null;
 
     public void Bind()
     {
@@ -41,6 +47,8 @@ public sealed partial class EntryEditView : UserControl
         var noun = ItemEdit.Noun(editing.Kind);
         HeaderText.Text = Vault.IsNew ? $"New {noun}" : $"Edit {noun}";
         DeleteButton.Visibility = Vault.IsNew ? Visibility.Collapsed : Visibility.Visible;
+        NewerFieldsText.Visibility = ItemEdit.FieldsUnreadable(editing) ? Visibility.Visible : Visibility.Collapsed;
+        ForeignWriteText.Visibility = Visibility.Collapsed;
         TitleBox.Text = editing.Title;
         LoginFields.Visibility = editing.IsLogin ? Visibility.Visible : Visibility.Collapsed;
         UsernameBox.Text = editing.Username;
@@ -60,6 +68,7 @@ public sealed partial class EntryEditView : UserControl
             {
                 var editor = new ConcealedFieldEditor();
                 editor.Load(field.Label, false, editing.Field(field.Key), false);
+                editor.ForeignWriteDetected += OnForeignWrite;
                 KindFields.Children.Add(editor);
                 _kindFields.Add((field.Key, () => editor.Value));
             }
@@ -88,7 +97,7 @@ public sealed partial class EntryEditView : UserControl
             Password = login ? PasswordEditor.Value : opened.Password,
             TotpSecret = login ? TotpEditor.Value : opened.TotpSecret,
             Folder = FolderBox.Text,
-            Notes = NotesBox.Text,
+            Notes = ItemEdit.FormNotes(opened.Notes, NotesBox.Text),
             Data = ItemEdit.FormData(opened, _kindFields.ToDictionary(f => f.Key, f => f.Value())),
             CustomFields = ItemEdit.FormFields(opened.CustomFields,
                 CustomFieldsPanel.Children.OfType<CustomFieldEditor>().Select(e => e.Field)),
@@ -136,6 +145,7 @@ public sealed partial class EntryEditView : UserControl
     {
         var editor = new CustomFieldEditor();
         editor.Load(field, isNew);
+        editor.ForeignWriteDetected += OnForeignWrite;
         editor.RemoveRequested += (_, _) => { CustomFieldsPanel.Children.Remove(editor); Position(); };
         editor.MoveUpRequested += (_, _) => Move(editor, -1);
         editor.MoveDownRequested += (_, _) => Move(editor, 1);
@@ -164,6 +174,15 @@ public sealed partial class EntryEditView : UserControl
 
     private void AddField_Click(object sender, RoutedEventArgs e) =>
         AddCustomField(new CustomField("", "", false), isNew: true).FocusName();
+
+    // Another program wrote a concealed box: the stored value went back, or what was typed there is gone.
+    private void OnForeignWrite(object? sender, bool nothingLost)
+    {
+        var field = (sender as ConcealedFieldEditor)?.FieldName ?? "field";
+        ForeignWriteText.Text = $"Another program on this PC changed the {field} box, so "
+            + (nothingLost ? $"the stored {field} was put back." : "it was emptied. Type it again.");
+        ForeignWriteText.Visibility = Visibility.Visible;
+    }
 
     private async void Save_Click(object sender, RoutedEventArgs e)
     {

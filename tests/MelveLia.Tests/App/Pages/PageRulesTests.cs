@@ -1,5 +1,6 @@
 using MelveLia.App;
 using MelveLia.App.Sync;
+using MelveLia.App.Vault;
 using MelveLia.App.Views;
 using MelveLia.App.Views.Controls;
 using MelveLia.Crypto;
@@ -24,6 +25,13 @@ public class PageRulesTests
         Assert.Equal(600 - NotesBoxSize.ViewportReserve, NotesBoxSize.Drag(100, 1000, 600));
         Assert.Equal(NotesBoxSize.LoginFloor, NotesBoxSize.Drag(100, 1000, 50));
         Assert.Equal(double.PositiveInfinity, NotesBoxSize.Cap(72, 0));
+    }
+
+    [Fact]
+    public void The_notes_box_keeps_the_note_when_only_its_line_breaks_differ()
+    {
+        Assert.Equal("one\ntwo", ItemEdit.FormNotes("one\ntwo", "one\rtwo"));
+        Assert.Equal("one\rthree", ItemEdit.FormNotes("one\ntwo", "one\rthree"));
     }
 
     [Fact]
