@@ -24,6 +24,9 @@ public sealed partial class EntryDetailView : UserControl
     public EntryDetailView()
     {
         InitializeComponent();
+        // What was revealed comes down when the window loses focus and on a lock.
+        Loaded += (_, _) => SecretsOnScreen.HideRequested += OnHideRequested;
+        Unloaded += (_, _) => SecretsOnScreen.HideRequested -= OnHideRequested;
     }
 
     /// <summary>The item the view shows.</summary>
@@ -119,6 +122,13 @@ public sealed partial class EntryDetailView : UserControl
 
     // A reveal redraws the same item.
     private void Rebind() => Show(ShownEntry, redraw: true);
+
+    private void OnHideRequested(object? sender, EventArgs e)
+    {
+        if (_revealed.Count == 0) return;
+        _revealed.Clear();
+        Rebind();
+    }
 
     private void Edit_Click(object sender, RoutedEventArgs e)
     {
