@@ -671,7 +671,6 @@ public sealed partial class MainWindow : Window
 
     void OnVaultCopied(object? sender, CopyNotice notice)
     {
-        _shownMessage = null; _shownAction = null;
         Toast.ShowCopy(notice.What, notice.Title + " · clipboard clears in " + (int)notice.Ttl.TotalSeconds + " s", notice.Ttl);
     }
 

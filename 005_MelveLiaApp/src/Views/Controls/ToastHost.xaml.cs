@@ -8,18 +8,18 @@ using Microsoft.UI.Xaml.Controls;
 namespace MelveLia.App.Views.Controls;
 
 /// <summary>
-/// The window's one toast: a copy with its clipboard countdown, a notice that may carry an action and
-/// goes by itself, a warning that stays, and an error in the danger colour that stays until dismissed.
+/// The window's toasts: a notice that may carry an action and goes by itself, a warning that stays, and
+/// an error in the danger colour that stays until dismissed; above them a copy with its clipboard countdown,
+/// which the status beside it leaves running.
 /// </summary>
 public sealed partial class ToastHost : UserControl
 {
     private static readonly TimeSpan NoticeTime = TimeSpan.FromSeconds(6);
     private static readonly TimeSpan Tick = TimeSpan.FromMilliseconds(250);
 
-    private readonly DispatcherQueueTimer _timer;
-    private readonly Stopwatch _shown = new();
-    private TimeSpan _ttl;
-    private bool _countsDown;
+    private readonly DispatcherQueueTimer _timer, _copyTimer;
+    private readonly Stopwatch _shown = new(), _copyShown = new();
+    private TimeSpan _ttl, _copyTtl;
     private NoticeAction? _action;
 
     public ToastHost()
@@ -28,20 +28,32 @@ public sealed partial class ToastHost : UserControl
         _timer = DispatcherQueue.CreateTimer();
         _timer.Interval = Tick;
         _timer.Tick += (_, _) => OnTick();
+        _copyTimer = DispatcherQueue.CreateTimer();
+        _copyTimer.Interval = Tick;
+        _copyTimer.Tick += (_, _) => OnCopyTick();
     }
 
     /// <summary>The user closed the toast, took its action, or a notice ran out.</summary>
     public event EventHandler? Dismissed;
 
-    public void ShowCopy(string what, string detail, TimeSpan ttl) =>
-        Show(what, detail, "ToastTextBrush", null, ttl, countsDown: true);
+    public void ShowCopy(string what, string detail, TimeSpan ttl)
+    {
+        Paint(CopyCard, CopyText, CopyDetailText, "ToastTextBrush");
+        CopyText.Text = what;
+        CopyDetailText.Text = detail;
+        CountdownBar.Value = 1;
+        CopyCard.Visibility = Visibility.Visible;
+        _copyTtl = ttl;
+        _copyShown.Restart();
+        _copyTimer.Start();
+    }
 
     public void ShowNotice(string message, NoticeAction? action) =>
-        Show(message, null, "ToastTextBrush", action, NoticeTime, countsDown: false);
+        Show(message, null, "ToastTextBrush", action, NoticeTime);
 
-    public void ShowHeld(string message) => Show(message, null, "WarningBrush", null, null, countsDown: false);
+    public void ShowHeld(string message) => Show(message, null, "WarningBrush", null, null);
 
-    public void ShowError(string message) => Show(message, null, "DangerBrush", null, null, countsDown: false);
+    public void ShowError(string message) => Show(message, null, "DangerBrush", null, null);
 
     public void Hide()
     {
@@ -50,18 +62,15 @@ public sealed partial class ToastHost : UserControl
         Card.Visibility = Visibility.Collapsed;
     }
 
-    private void Show(string message, string? detail, string textBrush, NoticeAction? action, TimeSpan? ttl, bool countsDown)
+    private void Show(string message, string? detail, string textBrush, NoticeAction? action, TimeSpan? ttl)
     {
-        Paint(textBrush);
+        Paint(Card, MessageText, DetailText, textBrush);
         MessageText.Text = message;
         DetailText.Text = detail ?? "";
         DetailText.Visibility = string.IsNullOrEmpty(detail) ? Visibility.Collapsed : Visibility.Visible;
         _action = action;
         ActionButton.Content = action?.Label;
         ActionButton.Visibility = action is null ? Visibility.Collapsed : Visibility.Visible;
-        _countsDown = countsDown;
-        CountdownBar.Visibility = countsDown ? Visibility.Visible : Visibility.Collapsed;
-        CountdownBar.Value = 1;
         Card.Visibility = Visibility.Visible;
 
         _timer.Stop();
@@ -72,21 +81,33 @@ public sealed partial class ToastHost : UserControl
     }
 
     // The toast's own brushes (AppThemePalette) where the palette has set them.
-    private void Paint(string textBrush)
+    private void Paint(Border card, TextBlock message, TextBlock detail, string textBrush)
     {
-        if (AppThemePalette.Brush("ToastBrush") is { } ground) Card.Background = ground;
-        if (AppThemePalette.Brush("ToastBorderBrush") is { } edge) Card.BorderBrush = edge;
-        if (AppThemePalette.Brush(textBrush) is { } text) MessageText.Foreground = text;
-        if (AppThemePalette.Brush("ToastMetaBrush") is { } meta) DetailText.Foreground = meta;
+        if (AppThemePalette.Brush("ToastBrush") is { } ground) card.Background = ground;
+        if (AppThemePalette.Brush("ToastBorderBrush") is { } edge) card.BorderBrush = edge;
+        if (AppThemePalette.Brush(textBrush) is { } text) message.Foreground = text;
+        if (AppThemePalette.Brush("ToastMetaBrush") is { } meta) detail.Foreground = meta;
         if (AppThemePalette.Brush("ToastActionBrush") is { } act) ActionButton.Foreground = act;
     }
 
     private void OnTick()
     {
         var left = _ttl - _shown.Elapsed;
-        if (_countsDown) CountdownBar.Value = Math.Max(0, left / _ttl);
         if (left > TimeSpan.Zero) return;
         Dismiss();
+    }
+
+    private void OnCopyTick()
+    {
+        var left = _copyTtl - _copyShown.Elapsed;
+        CountdownBar.Value = Math.Max(0, left / _copyTtl);
+        if (left <= TimeSpan.Zero) HideCopy();
+    }
+
+    private void HideCopy()
+    {
+        _copyTimer.Stop();
+        CopyCard.Visibility = Visibility.Collapsed;
     }
 
     private void Dismiss()
@@ -105,4 +126,6 @@ public sealed partial class ToastHost : UserControl
     }
 
     private void Close_Click(object sender, RoutedEventArgs e) => Dismiss();
+
+    private void CloseCopy_Click(object sender, RoutedEventArgs e) => HideCopy();
 }
