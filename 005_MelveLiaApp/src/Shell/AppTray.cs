@@ -156,7 +156,7 @@ public sealed class AppTray : IDisposable
         nint menu = CreatePopupMenu();
         try
         {
-            bool site = Role != TrayRole.Passwords, vault = Role != TrayRole.Site && PasswordsOn;
+            bool site = Role != TrayRole.Passwords, vault = TrayMenuPlan.VaultRows(Role, PasswordsOn);
             if (site) AppendMenu(menu, MfString, (nuint)Item.MelveLia, "Open MelveLia");
             if (vault)
             {

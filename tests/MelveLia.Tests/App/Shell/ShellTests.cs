@@ -126,6 +126,14 @@ public class ShellTests
     }
 
     [Theory]
+    [InlineData(TrayRole.Passwords, false, true)]
+    [InlineData(TrayRole.Combined, true, true)]
+    [InlineData(TrayRole.Combined, false, false)]
+    [InlineData(TrayRole.Site, true, false)]
+    public void The_Passwords_icon_and_the_one_icon_with_Passwords_on_offer_the_vault_rows(TrayRole role, bool passwordsOn, bool rows)
+        => Assert.Equal(rows, TrayMenuPlan.VaultRows(role, passwordsOn));
+
+    [Theory]
     [InlineData(1, "1 byte")]
     [InlineData(1023, "1023 bytes")]
     [InlineData(1536, "1.5 KB")]
