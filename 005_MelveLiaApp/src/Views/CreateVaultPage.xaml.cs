@@ -73,6 +73,15 @@ public sealed partial class CreateVaultPage : Page, IActivationFocus
         Vault.ContinueToKit(PassphraseBox.Password, RepeatBox.Password);
     }
 
+    // The generator, not standalone: the password it is left on fills both boxes.
+    private async void Generate_Click(object sender, RoutedEventArgs e)
+    {
+        var dialog = new GeneratorDialog();
+        if (await AppThemePalette.Themed(dialog, XamlRoot).ShowAsync() != ContentDialogResult.Primary) return;
+        PassphraseBox.Password = dialog.Password;
+        RepeatBox.Password = dialog.Password;
+    }
+
     private async void SaveKit_Click(object sender, RoutedEventArgs e)
     {
         if (Vault.EmergencyKitText is not { } kit) return;
