@@ -462,7 +462,8 @@ public sealed partial class PasswordVault : ILocalStateAuthenticator, ILocalStat
                 if (PurgeFloor(entry) is { } floor)
                     stamps[id] = floor;
                 IReadOnlyList<string> owed = entry.DroppedBySync ? [] : [id];
-                return new PurgeResult(owed, stamps);
+                return new PurgeResult(owed, stamps,
+                    new Dictionary<string, int>(StringComparer.Ordinal) { [id] = entry.PushedRev });
             });
         }
         finally
@@ -502,7 +503,8 @@ public sealed partial class PasswordVault : ILocalStateAuthenticator, ILocalStat
                 }
                 if (deleted.Count > 0 || dropped.Count > 0)
                     PersistWithCurrentKey();
-                return new PurgeResult(deleted.Where(e => !e.DroppedBySync).Select(e => e.Id).ToList(), stamps);
+                return new PurgeResult(deleted.Where(e => !e.DroppedBySync).Select(e => e.Id).ToList(), stamps,
+                    deleted.ToDictionary(e => e.Id, e => e.PushedRev, StringComparer.Ordinal));
             });
         }
         finally

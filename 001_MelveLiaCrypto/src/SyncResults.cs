@@ -10,8 +10,9 @@ public sealed record SeqRefusal(string Id, int Rev, long Seq, long Base, bool Re
 	public bool Conflict { get; init; }
 }
 
-/// <summary>What a purge left owed, and the sequence floors it set.</summary>
-public sealed record PurgeResult(IReadOnlyList<string> Owed, IReadOnlyDictionary<string, long> Floors);
+/// <summary>What a purge left owed, the sequence floors it set, and the rev the account last took of each row.</summary>
+public sealed record PurgeResult(IReadOnlyList<string> Owed, IReadOnlyDictionary<string, long> Floors,
+	IReadOnlyDictionary<string, int> Revs);
 
 /// <summary>The outcome of saving one edited entry.</summary>
 public sealed record EditSave(LoginEntry Saved, LoginEntry Replaced, IReadOnlyList<string> TookTheirs, LoginEntry? Before = null);

@@ -37,6 +37,7 @@ public static partial class VaultSyncService
             {
                 foreach (string id in state.Owed) state.Floors.Remove(id);
                 state.Owed.Clear();
+                state.Revs.Clear();
             }
             var bundle = vault.ExportSyncBundle();
             var (rewrapped, recoveryLost) = await SyncKeyringAsync(account, bundle.Keyring, state, replace, ct)
@@ -48,13 +49,14 @@ public static partial class VaultSyncService
             var planned = local.ToDictionary(p => p.Key, p => p.Value.Rev, StringComparer.Ordinal);
 
             int imported = 0, dropped = 0, held = 0;
-            List<LoginEntry> copies = [], resurrected = [], kept = [];
+            List<LoginEntry> copies = [], resurrected = [], kept = [], takenBack = [];
             if (replace)
             {
                 var gone = remote.Keys.Where(id => !local.ContainsKey(id)).ToList();
                 await PasswordBulkDelete.RunAsync(account.Api, gone, false, account.Reauthenticate, null,
                     listed.Items.ToDictionary(i => i.Id, i => i.Rev), ct).ConfigureAwait(false);
                 state.Owed.Clear();
+                state.Revs.Clear();
             }
             else
             {
@@ -98,9 +100,15 @@ public static partial class VaultSyncService
                 else if (state.Owed.Count > 0)
                 {
                     var refused = await PasswordBulkDelete.RunAsync(account.Api, state.Owed.ToList(), false,
-                        account.Reauthenticate, null, null, ct).ConfigureAwait(false);
+                        account.Reauthenticate, null, state.Revs, ct).ConfigureAwait(false);
                     foreach (string id in state.Owed.Except(refused).ToList()) state.Floors.Remove(id);
                     state.Owed.Clear();
+                    state.Revs.Clear();
+                    // One the account refused, another device having changed it since, comes back into the bin.
+                    var back = await vault.MergeRemoteItemsAsync(listed.Items.Where(r => refused.Contains(r.Id)),
+                        planned, state.Floors).ConfigureAwait(false);
+                    takenBack.AddRange(back.Entries.Where(e => refused.Contains(e.Id)));
+                    foreach (var entry in takenBack) await vault.DeleteAsync(entry.Id).ConfigureAwait(false);
                 }
             }
 
@@ -108,7 +116,7 @@ public static partial class VaultSyncService
             await SyncFilesAsync(vault, account, ct).ConfigureAwait(false);
             state.Cursor = listed.Cursor is { Length: > 0 } cursor ? cursor : state.Cursor;
             SaveState(state);
-            return new SyncOutcome(Math.Max(0, imported), dropped, held, copies, resurrected, kept, null, rewrapped,
+            return new SyncOutcome(Math.Max(0, imported), dropped, held, copies, resurrected, kept, takenBack, rewrapped,
                 recoveryLost);
         }
         catch (PasswordApiException ex) when (ex.Error == NotIncludedWord)
@@ -117,14 +125,16 @@ public static partial class VaultSyncService
         }
     }
 
-    /// <summary>Notes ids purged on this PC, so the next sync removes them from the account too.</summary>
+    /// <summary>Notes ids purged on this PC, and the rev the account last took of each, so the next sync removes
+    /// them from the account too unless another device changed them since.</summary>
     public static void RecordLocalDeletes(PasswordVault vault, IReadOnlyList<string> owed,
-        IReadOnlyDictionary<string, long> floors)
+        IReadOnlyDictionary<string, long> floors, IReadOnlyDictionary<string, int> revs)
     {
         ArgumentNullException.ThrowIfNull(vault);
         var state = LoadState();
         state.Owed.UnionWith(owed);
         foreach (var (id, floor) in floors) state.Floors[id] = floor;
+        foreach (var (id, rev) in revs) state.Revs[id] = rev;
         SaveState(state);
     }
 
@@ -260,6 +270,7 @@ public static partial class VaultSyncService
         [JsonPropertyName("recovery")] public string? Recovery { get; set; }
         [JsonPropertyName("owed")] public HashSet<string> Owed { get; set; } = new(StringComparer.Ordinal);
         [JsonPropertyName("floors")] public Dictionary<string, long> Floors { get; set; } = new(StringComparer.Ordinal);
+        [JsonPropertyName("revs")] public Dictionary<string, int> Revs { get; set; } = new(StringComparer.Ordinal);
     }
 
     private static SyncState LoadState()

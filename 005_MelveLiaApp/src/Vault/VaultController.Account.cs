@@ -274,7 +274,7 @@ public sealed partial class VaultController
                 lock (_destroyGate)
                 {
                     var purged = _vault.PurgeItemAsync(id).GetAwaiter().GetResult();
-                    if (CanSyncNow) VaultSyncService.RecordLocalDeletes(_vault, purged.Owed, purged.Floors);
+                    if (CanSyncNow) VaultSyncService.RecordLocalDeletes(_vault, purged.Owed, purged.Floors, purged.Revs);
                 }
                 return await ReadListsAsync().ConfigureAwait(false);
             }).ConfigureAwait(false);
@@ -306,7 +306,7 @@ public sealed partial class VaultController
                 {
                     count = _vault.ListDeletedItemsAsync().GetAwaiter().GetResult().Count;
                     gone = _vault.PurgeBinAsync().GetAwaiter().GetResult();
-                    if (CanSyncNow) VaultSyncService.RecordLocalDeletes(_vault, gone.Owed, gone.Floors);
+                    if (CanSyncNow) VaultSyncService.RecordLocalDeletes(_vault, gone.Owed, gone.Floors, gone.Revs);
                 }
                 return (count, await ReadListsAsync().ConfigureAwait(false));
             }).ConfigureAwait(false);

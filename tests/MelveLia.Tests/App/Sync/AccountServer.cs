@@ -46,7 +46,7 @@ sealed class AccountServer : HttpMessageHandler
                 var batch = JsonNode.Parse(body!)!.AsObject();
                 var create = (batch["create"]?.AsArray() ?? []).Select(n => new { id = (string)n!["id"]!, result = Write(n, null) });
                 var puts = (batch["put"]?.AsArray() ?? []).Select(n => new { id = (string)n!["id"]!, result = Write(n, (int)n["expected_rev"]!) });
-                var delete = (batch["delete"]?.AsArray() ?? []).Select(n => new { id = (string)n!["id"]!, result = Entries.Remove((string)n["id"]!) ? "deleted" : "not_found" });
+                var delete = (batch["delete"]?.AsArray() ?? []).Select(n => new { id = (string)n!["id"]!, result = Delete((string)n["id"]!, (int?)n["expected_rev"]) });
                 return Json(new { create = create.ToList(), put = puts.ToList(), delete = delete.ToList() });
             case ("POST", "/oauth/token"):
                 return Json(new { access_token = "token2", refresh_token = "refresh2", expires_in = 3600, scope = "passwords" });
@@ -74,4 +74,8 @@ sealed class AccountServer : HttpMessageHandler
         Entries[id] = ((int)n["rev"]!, (string)n["payload"]!, (string?)n["kind"], ++_clock);
         return expected is null ? "created" : "updated";
     }
+
+    string Delete(string id, int? expected) =>
+        Entries.TryGetValue(id, out var now) && expected is { } rev && now.Rev != rev ? "rev_conflict"
+            : Entries.Remove(id) ? "deleted" : "not_found";
 }

@@ -220,7 +220,7 @@ public class VaultSyncTests
         await a.Vault.DeleteAsync(mail.Id);
         var purged = await a.Vault.PurgeBinAsync();
         VaultPaths.UseDirectory(a.Dir);
-        VaultSyncService.RecordLocalDeletes(a.Vault, purged.Owed, purged.Floors);
+        VaultSyncService.RecordLocalDeletes(a.Vault, purged.Owed, purged.Floors, purged.Revs);
 
         var outcome = await Sync(a);
         Assert.DoesNotContain(mail.Id, _account.Entries.Keys);
@@ -228,6 +228,26 @@ public class VaultSyncTests
         await Sync(a);
         Assert.Equal(0, outcome.Dropped);
         Assert.DoesNotContain("Mail", await Titles(a));
+    }
+
+    [Fact]
+    public async Task A_purge_of_a_login_another_pc_changed_since_comes_back_into_the_bin()
+    {
+        var (a, b) = await TwoPcs();
+        await Sync(a);
+        await Sync(b);
+        var mail = (await b.Vault.ListItemsAsync()).Single(e => e.Title == "Mail");
+        await b.Vault.UpsertAsync(mail with { Title = "Mail 2" });
+        await Sync(b);
+        await a.Vault.DeleteAsync(mail.Id);
+        var purged = await a.Vault.PurgeBinAsync();
+        VaultPaths.UseDirectory(a.Dir);
+        VaultSyncService.RecordLocalDeletes(a.Vault, purged.Owed, purged.Floors, purged.Revs);
+
+        var outcome = await Sync(a);
+        Assert.Equal("Mail 2", Assert.Single(outcome.TakenBack!).Title);
+        Assert.Equal(["Mail 2"], (await a.Vault.ListDeletedItemsAsync()).Select(e => e.Title));
+        Assert.Contains(mail.Id, _account.Entries.Keys);
     }
 
     [Fact]
