@@ -257,8 +257,8 @@ public sealed partial class PasswordVault
 
     /// <summary>
     /// Takes the account's <paramref name="account"/> keyring as this PC's own when <paramref name="passphrase"/>
-    /// and the Secret Key (the typed one, else this PC's) open it to this vault's key. False, and nothing
-    /// written, when they do not.
+    /// and the Secret Key (the typed one, else this PC's) open it to this vault's key; a typed Secret Key is
+    /// then this PC's own, kept as its device copy too. False, and nothing written, when they do not.
     /// </summary>
     public async Task<bool> TakeAccountKeyringAsync(char[] passphrase, SyncKeyring account, string? secretKeyText = null)
     {
@@ -292,6 +292,21 @@ public sealed partial class PasswordVault
             _mutex.Release();
         }
         await UseOwnKeyringAsync(account).ConfigureAwait(false);
+        if (!string.IsNullOrWhiteSpace(secretKeyText))
+        {
+            // The typed Secret Key opened the account's keyring: it is this PC's own from now on.
+            await _mutex.WaitAsync().ConfigureAwait(false);
+            try
+            {
+                lock (_keyGate)
+                {
+                    _secretKey.Wipe();
+                    _secretKey = SecretKeySafe(secretKeyText);
+                }
+                WithFileLock(PersistSecretKey);
+            }
+            finally { _mutex.Release(); }
+        }
         return true;
 
         static byte[]? SecretKeySafe(string text)

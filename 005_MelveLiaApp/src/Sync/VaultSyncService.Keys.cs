@@ -98,6 +98,8 @@ public static partial class VaultSyncService
 
     /// <summary>Sets a recovered vault up under <paramref name="next"/>, published to <paramref name="account"/>
     /// first when there is one.</summary>
+    /// <exception cref="RecoveryRefusedException">The account's keyring is another vault's, or was rewrapped elsewhere.</exception>
+    /// <exception cref="RecoveryHalfDoneException">The account took the keyring and this PC did not.</exception>
     public static async Task<PassphraseChange.Published> AdoptRecoveryAsync(PasswordVault vault, RecoveredVault recovered,
         char[] next, PassphraseChange.Account? account)
     {
@@ -110,25 +112,48 @@ public static partial class VaultSyncService
         }
         var remote = await PasswordApiRetry.SendAsync(c => account.Api.GetKeyringAsync(c), account.Reauthenticate)
             .ConfigureAwait(false);
+        var mine = recovered.Keyring with { DekId = keyring.DekId };
+        switch (remote is null ? VaultMatch.Same : PasswordSyncPlanner.Match(mine, remote.ToSync()))
+        {
+            case VaultMatch.Rewrapped:
+                throw new RecoveryRefusedException("Your passphrase was changed on another device, so nothing was "
+                    + "changed. Unlock with the new one, or recover from your MelveLia account instead.");
+            case VaultMatch.Different:
+                throw new RecoveryRefusedException("Your MelveLia account holds a different vault, so nothing was changed.");
+        }
         await PasswordApiRetry.SendAsync(c => account.Api.PutKeyringAsync(keyring, remote?.Rev ?? 0, c),
             account.Reauthenticate).ConfigureAwait(false);
-        await vault.AdoptRecoveredAsync(recovered, keyring).ConfigureAwait(false);
+        await TakeRecoveredAsync(vault, recovered, keyring).ConfigureAwait(false);
         NoteSyncedWrap(keyring.WrappedDek);
         return PassphraseChange.Published.Published;
     }
 
     /// <summary>Sets the account's vault, opened by its recovery code, up on this PC under <paramref name="rewrapped"/>,
     /// published to the account first; refused when the account's items no longer match the counts shown.</summary>
+    /// <exception cref="RecoveryRefusedException">The account changed since the counts were shown; nothing was published.</exception>
+    /// <exception cref="RecoveryHalfDoneException">The account took the keyring and this PC did not.</exception>
     public static async Task RecoverOntoThisPcAsync(PasswordVault vault, RecoveredVault recovered, SyncKeyring rewrapped,
         AdoptCounts shown)
     {
         ArgumentNullException.ThrowIfNull(vault);
+        if ((await AccountVaultAsync(default).ConfigureAwait(false)).Items.Count != shown.ArrivingRows)
+            throw new RecoveryRefusedException(
+                "The account changed while you were recovering, so nothing was changed. Start the recovery again.");
         await PublishKeyringAsync(rewrapped, default, _ => { }).ConfigureAwait(false);
-        if (recovered.Items.Count != shown.ArrivingRows)
-            throw new PasswordSyncException("The account changed while you were recovering. Start the recovery again.");
-        await vault.AdoptRecoveredAsync(recovered, rewrapped).ConfigureAwait(false);
+        await TakeRecoveredAsync(vault, recovered, rewrapped).ConfigureAwait(false);
         File.Delete(VaultPaths.SyncStateFile);
         NoteSyncedWrap(rewrapped.WrappedDek);
+    }
+
+    // Sets the recovered vault up here once the account holds its keyring: a failure now is half done.
+    private static async Task TakeRecoveredAsync(PasswordVault vault, RecoveredVault recovered, SyncKeyring keyring)
+    {
+        try { await vault.AdoptRecoveredAsync(recovered, keyring).ConfigureAwait(false); }
+        catch (Exception ex)
+        {
+            throw new RecoveryHalfDoneException("Your MelveLia account now uses the new passphrase, but this PC could not "
+                + "set the vault up. Recover it from the account again with your recovery code.", ex);
+        }
     }
 
     /// <summary>Writes a new recovery wrap (or none) to the account, then keeps it here.</summary>

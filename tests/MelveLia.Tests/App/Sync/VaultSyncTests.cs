@@ -56,6 +56,15 @@ public class VaultSyncTests
 
     static async Task<string[]> Titles(Pc pc) => [.. (await pc.Vault.ListItemsAsync()).Select(e => e.Title).Order()];
 
+    // A recovery code set on the PC and published to the account.
+    static async Task<byte[]> SetRecoveryCode(Pc pc)
+    {
+        var secret = RecoveryCode.NewSecret();
+        VaultPaths.UseDirectory(pc.Dir);
+        await VaultSyncService.SetRecoveryCodeAsync(pc.Vault, pc.Vault.SetRecoveryCode(secret, false));
+        return secret;
+    }
+
     [Fact]
     public async Task A_first_sync_pushes_and_pulls_and_a_second_pulls_only_what_changed()
     {
@@ -272,13 +281,30 @@ public class VaultSyncTests
     }
 
     [Fact]
+    public async Task A_passphrase_and_secret_key_changed_on_another_pc_are_taken_with_the_new_key()
+    {
+        var (a, b) = await TwoPcs();
+        await Sync(a);
+        var secret = await SetRecoveryCode(a);
+        // B holds no copy of the Secret Key, so recovering there makes a new one.
+        File.Delete(Path.Combine(b.Dir, "passwords-sk.device"));
+        VaultPaths.UseDirectory(b.Dir);
+        var (recovered, counts) = await VaultSyncService.OpenAccountRecoveryAsync(b.Vault, secret);
+        const string Next = "a recovered passphrase";
+        await VaultSyncService.RecoverOntoThisPcAsync(b.Vault, recovered, b.Vault.WrapRecovered(recovered, Next.ToCharArray()), counts);
+
+        var outcome = await Sync(a);
+        await VaultSyncService.AdoptChangedPassphraseAsync(a.Vault, Next.ToCharArray(), outcome.Rewrapped!, recovered.NewEmergencyKit);
+        var fresh = new PasswordVault(Path.Combine(a.Dir, "passwords-store.json"), new PlainKeystore(), kdfIterations: 1000);
+        await fresh.UnlockAsync(Next.ToCharArray());
+    }
+
+    [Fact]
     public async Task A_recovery_code_set_on_one_pc_recovers_the_accounts_vault_on_another()
     {
         var (a, b) = await TwoPcs();
         await Sync(a);
-        var secret = RecoveryCode.NewSecret();
-        VaultPaths.UseDirectory(a.Dir);
-        await VaultSyncService.SetRecoveryCodeAsync(a.Vault, a.Vault.SetRecoveryCode(secret, false));
+        var secret = await SetRecoveryCode(a);
         Assert.False(string.IsNullOrEmpty((string?)_account.Keyring!["wrapped_recovery"]));
 
         VaultPaths.UseDirectory(b.Dir);
@@ -290,5 +316,31 @@ public class VaultSyncTests
         b.Vault.Lock();
         await b.Vault.UnlockAsync(Next.ToCharArray());
         Assert.NotEqual(a.Vault.ExportSyncBundle().Keyring.WrappedDek, (string)_account.Keyring["wrapped_dek"]!);
+    }
+
+    [Fact]
+    public async Task A_recovery_is_refused_when_the_account_changed_since_its_counts_or_holds_another_vault()
+    {
+        var (a, b) = await TwoPcs();
+        await Sync(a);
+        var secret = await SetRecoveryCode(a);
+        VaultPaths.UseDirectory(b.Dir);
+        var (recovered, counts) = await VaultSyncService.OpenAccountRecoveryAsync(b.Vault, secret);
+        await a.Vault.UpsertAsync(new LoginEntry { Id = Guid.NewGuid().ToString(), Title = "Shop" });
+        await Sync(a);
+        string keyring = _account.Keyring!.ToJsonString();
+        const string Next = "a recovered passphrase";
+        VaultPaths.UseDirectory(b.Dir);
+        await Assert.ThrowsAsync<RecoveryRefusedException>(() => VaultSyncService.RecoverOntoThisPcAsync(b.Vault, recovered,
+            b.Vault.WrapRecovered(recovered, Next.ToCharArray()), counts));
+
+        var c = Connected(Directory.CreateTempSubdirectory("melvelia-sync").FullName);
+        await c.Vault.CreateAsync(Pass.ToCharArray());
+        await c.Vault.SetRecoveryWrapAsync(c.Vault.SetRecoveryCode(secret, false));
+        VaultPaths.UseDirectory(c.Dir);
+        using var own = await c.Vault.OpenWithRecoveryCodeAsync(secret);
+        await Assert.ThrowsAsync<RecoveryRefusedException>(() =>
+            VaultSyncService.AdoptRecoveryAsync(c.Vault, own, Next.ToCharArray(), VaultSyncService.Account()));
+        Assert.Equal(keyring, _account.Keyring!.ToJsonString());
     }
 }
