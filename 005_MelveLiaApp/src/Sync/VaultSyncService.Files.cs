@@ -59,13 +59,17 @@ public static partial class VaultSyncService
         return Dkf1.Open(file, blob);
     }
 
-    /// <summary>Reads every file of <paramref name="entries"/> before an export writes them; null when they have none.</summary>
+    /// <summary>Reads every file of <paramref name="entries"/> before an export writes them; null when they have none.
+    /// One that cannot be read is not in the reader, so the export leaves it out and counts it.</summary>
     public static async Task<Func<Dkf1File, byte[]>?> ExportFileReaderAsync(IReadOnlyList<LoginEntry> entries)
     {
         ArgumentNullException.ThrowIfNull(entries);
         var read = new Dictionary<string, byte[]>(StringComparer.Ordinal);
         foreach (var file in FilesOf(entries))
-            read[file.Id] = await ReadFileAsync(file).ConfigureAwait(false);
+        {
+            try { read[file.Id] = await ReadFileAsync(file).ConfigureAwait(false); }
+            catch (Exception ex) when (ex is not OperationCanceledException) { }
+        }
         return read.Count == 0 ? null : file => read[file.Id];
     }
 

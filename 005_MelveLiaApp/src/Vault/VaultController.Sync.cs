@@ -504,7 +504,7 @@ public sealed partial class VaultController
                 {
                     var result = await VaultSyncService.AdoptServerVaultAsync(
                         chars, _vault, secretKeyText: secretKeyText,
-                        confirmWithCounts: confirm);
+                        confirmWithCounts: counts => AskOnUiAsync(confirm, counts));
                     _pendingSecretKey = result.ReadOnly ? null : result.DeviceSecretKey;
                     _unused = result.Unused;
                 }).ConfigureAwait(true);

@@ -2,6 +2,7 @@ using System.Text.Json;
 using MelveLia.App.Sync;
 using MelveLia.App.Vault;
 using MelveLia.Crypto;
+using MelveLia.Tests.KdbxHost;
 
 namespace MelveLia.Tests.App.Sync;
 
@@ -342,5 +343,21 @@ public class VaultSyncTests
         await Assert.ThrowsAsync<RecoveryRefusedException>(() =>
             VaultSyncService.AdoptRecoveryAsync(c.Vault, own, Next.ToCharArray(), VaultSyncService.Account()));
         Assert.Equal(keyring, _account.Keyring!.ToJsonString());
+    }
+
+    [Fact]
+    public async Task An_export_leaves_out_and_counts_a_file_neither_this_pc_nor_the_account_holds()
+    {
+        var pc = Connected(Directory.CreateTempSubdirectory("melvelia-sync").FullName);
+        VaultPaths.UseDirectory(pc.Dir);
+        var (file, _) = Dkf1.Seal("1111"u8.ToArray());
+        LoginEntry[] logins = [new() { Title = "Mail",
+            ExtrasJson = LoginFiles.WithAdded(null, file.ToRecord("codes.txt", "text/plain", 1), new JsonSerializerOptions()) }];
+        using var host = new Helper();
+        var result = KdbxHostExport.Run(host.Process.StandardInput.BaseStream, host.Process.StandardOutput.BaseStream,
+            new KdbxCreateRequest("pw", "MelveLia"), logins, null, CancellationToken.None,
+            await VaultSyncService.ExportFileReaderAsync(logins));
+        Assert.Equal((1, 1), (result.Entries, result.FilesLeftOut));
+        Assert.NotEmpty(result.File);
     }
 }
