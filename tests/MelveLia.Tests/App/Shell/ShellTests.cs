@@ -23,6 +23,8 @@ public class ShellTests
         Assert.Equal(InstanceClaim.Owned, AppInstance.Claim(name, TimeSpan.Zero, () => false, out var held));
         var heard = new System.Collections.Concurrent.BlockingCollection<string>();
         AppInstance.Listen(name, act => act(), () => heard.Add("show"), () => heard.Add("link"), () => heard.Add("connected"));
+        // As in the app, a later launch comes once the running one listens; the listener ignores an empty line.
+        Assert.True(SpinWait.SpinUntil(() => AppInstance.Send(name, ""), TimeSpan.FromSeconds(60)));
 
         Assert.Equal(InstanceClaim.HandOver, OnAnotherThread(() => AppInstance.Claim(name, TimeSpan.FromSeconds(1), () => false, out _)));
         foreach (var signal in new[] { "connected", "show", "link" })
