@@ -63,7 +63,8 @@ public static class LoginWebsites
         _ => "site",
     };
 
-    private static WebsiteMatch MatchOf(string? name) => name switch
+    /// <summary>The match a stored or exchanged name stands for: the whole site unless exact or never.</summary>
+    public static WebsiteMatch MatchOf(string? name) => name switch
     {
         "exact" => WebsiteMatch.ThisAddress,
         "never" => WebsiteMatch.Never,

@@ -149,12 +149,7 @@ public static class KdbxHostImport
         };
         if (item.TryGetProperty("websites", out var sites))
             entry = LoginWebsites.With(entry, sites.EnumerateArray().Select(site => new Website(KdbxFrames.Text(site, "url"),
-                KdbxFrames.Text(site, "match") switch
-                {
-                    "exact" => WebsiteMatch.ThisAddress,
-                    "never" => WebsiteMatch.Never,
-                    _ => WebsiteMatch.WholeSite,
-                })));
+                LoginWebsites.MatchOf(KdbxFrames.Text(site, "match")))));
 
         // Only a login keeps files, so only a login's are fetched.
         var files = entry.IsLogin
