@@ -34,6 +34,23 @@ public sealed partial class CreateVaultPage : Page, IActivationFocus
         "With your vault passphrase, this Secret Key opens your vault on a new device. " +
         "Keep it somewhere safe, away from this PC. MelveLia cannot recover it for you.\r\n";
 
+    /// <summary>Asks where to save the Emergency Kit and writes it there; false when the user cancels.</summary>
+    internal static async Task<bool> SaveKitFileAsync(string kit)
+    {
+        var picker = new FileSavePicker
+        {
+            SuggestedStartLocation = PickerLocationId.DocumentsLibrary,
+            SuggestedFileName = "MelveLia-Emergency-Kit",
+        };
+        picker.FileTypeChoices.Add("Text file", new List<string> { ".txt" });
+        var window = App.Current.MainWindowHandle();
+        if (window != IntPtr.Zero)
+            WinRT.Interop.InitializeWithWindow.Initialize(picker, window);
+        if (await picker.PickSaveFileAsync() is not { } file) return false;
+        await FileIO.WriteTextAsync(file, KitFileText(kit));
+        return true;
+    }
+
     public void FocusPrimaryInput()
     {
         if (Vault.KitConfirming) KitSavedBox.Focus(FocusState.Programmatic);
@@ -87,18 +104,7 @@ public sealed partial class CreateVaultPage : Page, IActivationFocus
         if (Vault.EmergencyKitText is not { } kit) return;
         try
         {
-            var picker = new FileSavePicker
-            {
-                SuggestedStartLocation = PickerLocationId.DocumentsLibrary,
-                SuggestedFileName = "MelveLia-Emergency-Kit",
-            };
-            picker.FileTypeChoices.Add("Text file", new List<string> { ".txt" });
-            var window = App.Current.MainWindowHandle();
-            if (window != IntPtr.Zero)
-                WinRT.Interop.InitializeWithWindow.Initialize(picker, window);
-            if (await picker.PickSaveFileAsync() is not { } file) return;
-            await FileIO.WriteTextAsync(file, KitFileText(kit));
-            SaveErrorText.Visibility = Visibility.Collapsed;
+            if (await SaveKitFileAsync(kit)) SaveErrorText.Visibility = Visibility.Collapsed;
         }
         catch (Exception ex)
         {

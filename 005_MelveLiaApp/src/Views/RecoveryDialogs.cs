@@ -281,20 +281,7 @@ internal static class RecoveryDialogs
                 return;
             try
             {
-                var picker = new FileSavePicker
-                {
-                    SuggestedStartLocation = PickerLocationId.DocumentsLibrary,
-                    SuggestedFileName = "MelveLia-Emergency-Kit"
-                };
-                picker.FileTypeChoices.Add("Text file", new List<string> { ".txt" });
-                var window = App.Current.MainWindowHandle();
-                if (window != IntPtr.Zero)
-                    WinRT.Interop.InitializeWithWindow.Initialize(picker, window);
-
-                var file = await picker.PickSaveFileAsync();
-                if (file is null)
-                    return;
-                await FileIO.WriteTextAsync(file, CreateVaultPage.KitFileText(kit));
+                await CreateVaultPage.SaveKitFileAsync(kit);
             }
             catch (Exception ex)
             {
