@@ -19,7 +19,7 @@ public sealed partial class ToastHost : UserControl
 
     private readonly DispatcherQueueTimer _timer, _copyTimer;
     private readonly Stopwatch _shown = new(), _copyShown = new();
-    private TimeSpan _ttl, _copyTtl;
+    private TimeSpan _copyTtl;
     private NoticeAction? _action;
 
     public ToastHost()
@@ -49,11 +49,11 @@ public sealed partial class ToastHost : UserControl
     }
 
     public void ShowNotice(string message, NoticeAction? action) =>
-        Show(message, null, "ToastTextBrush", action, NoticeTime);
+        Show(message, "ToastTextBrush", action, goesBy: true);
 
-    public void ShowHeld(string message) => Show(message, null, "WarningBrush", null, null);
+    public void ShowHeld(string message) => Show(message, "WarningBrush", null, goesBy: false);
 
-    public void ShowError(string message) => Show(message, null, "DangerBrush", null, null);
+    public void ShowError(string message) => Show(message, "DangerBrush", null, goesBy: false);
 
     public void Hide()
     {
@@ -62,20 +62,17 @@ public sealed partial class ToastHost : UserControl
         Card.Visibility = Visibility.Collapsed;
     }
 
-    private void Show(string message, string? detail, string textBrush, NoticeAction? action, TimeSpan? ttl)
+    private void Show(string message, string textBrush, NoticeAction? action, bool goesBy)
     {
         Paint(Card, MessageText, DetailText, textBrush);
         MessageText.Text = message;
-        DetailText.Text = detail ?? "";
-        DetailText.Visibility = string.IsNullOrEmpty(detail) ? Visibility.Collapsed : Visibility.Visible;
         _action = action;
         ActionButton.Content = action?.Label;
         ActionButton.Visibility = action is null ? Visibility.Collapsed : Visibility.Visible;
         Card.Visibility = Visibility.Visible;
 
         _timer.Stop();
-        if (ttl is not { } time) return;
-        _ttl = time;
+        if (!goesBy) return;
         _shown.Restart();
         _timer.Start();
     }
@@ -92,7 +89,7 @@ public sealed partial class ToastHost : UserControl
 
     private void OnTick()
     {
-        var left = _ttl - _shown.Elapsed;
+        var left = NoticeTime - _shown.Elapsed;
         if (left > TimeSpan.Zero) return;
         Dismiss();
     }

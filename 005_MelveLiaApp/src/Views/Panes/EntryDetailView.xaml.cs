@@ -14,8 +14,6 @@ namespace MelveLia.App.Views.Panes;
 /// </summary>
 public sealed partial class EntryDetailView : UserControl
 {
-    private const string Mask = "••••••••••";
-
     private readonly HashSet<string> _revealed = [];
     private string? _code;
 
@@ -59,9 +57,8 @@ public sealed partial class EntryDetailView : UserControl
             AddRow("Website", entry.Url, false, () => Vault.CopyItemField(entry, "Website", entry.Url));
             AddRow("One-time code", code ?? "", false, () => Vault.CopyTotp(entry));
         }
-        foreach (var field in ItemKinds.Find(entry.Kind)?.Fields ?? [])
+        foreach (var field in entry.IsLogin ? [] : ItemKinds.Find(entry.Kind)?.Fields ?? [])
         {
-            if (entry.IsLogin) break;
             var value = entry.Field(field.Key);
             AddRow(field.Label, value, field.Concealed, () => Vault.CopyItemField(entry, field.Label, value));
         }
@@ -83,7 +80,7 @@ public sealed partial class EntryDetailView : UserControl
         var shown = !concealed || _revealed.Contains(label);
         var text = new TextBlock
         {
-            Text = shown ? value : Mask,
+            Text = shown ? value : PasswordEdit.Mask,
             TextWrapping = TextWrapping.Wrap,
             IsTextSelectionEnabled = shown,
         };
