@@ -37,7 +37,7 @@ public static class UpdateApplyScript
         var script = Start(pid);
         script.AppendLine($"if exist {old} rd /s /q {old}");
         script.AppendLine($"move {dir} {old} >nul || goto run");
-        script.AppendLine($"move {fresh} {dir} >nul || move {old} {dir} >nul");
+        script.AppendLine($"move {fresh} {dir} >nul || (move {old} {dir} >nul & goto run)");
         script.AppendLine($"if exist {old} rd /s /q {old}");
         return Run(script, exe);
     }
