@@ -34,8 +34,10 @@ sealed class Helper : IDisposable
         return JsonDocument.Parse(reply).RootElement;
     }
 
-    public static string Fixture(string name, [CallerFilePath] string source = "") =>
-        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source)!, "..", "Kdbx", "Fixtures", name));
+    public static string Fixture(string name) => Path.Combine(FixtureDirectory(), name);
+
+    private static string FixtureDirectory([CallerFilePath] string source = "") =>
+        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source)!, "..", "Kdbx", "Fixtures"));
 
     public static string? Error(JsonElement reply) =>
         reply.TryGetProperty("error", out var error) ? error.GetProperty("code").GetString() : null;

@@ -114,11 +114,4 @@ public class HelperTests
         }
         finally { File.Delete(path); }
     }
-
-    [Fact]
-    public void WrongPasswordIsBadCredentials()
-    {
-        using var host = new Helper();
-        Assert.Equal("bad_credentials", Helper.Error(host.Ask(new { type = "open", path = Helper.Fixture("aes-argon2id.kdbx"), password = "nope" })));
-    }
 }

@@ -1,18 +1,12 @@
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using MelveLia.Crypto;
+using MelveLia.Tests.Crypto;
 
 namespace MelveLia.Tests.App.Browser;
 
 public sealed class NativeHostGateTests : IDisposable
 {
-    private sealed class PlainKeystore : IDeviceKeystore
-    {
-        public byte[] Wrap(byte[] secret) => secret;
-        public byte[] Unwrap(byte[] wrapped) => wrapped;
-        public bool CanUnwrap(byte[] wrapped) => true;
-    }
-
     private static readonly LoginEntry Shop = new()
     {
         Id = "shop", Title = "Shop", Username = "ann", Password = "pw1", Url = "https://shop.example",
@@ -93,7 +87,7 @@ public sealed class NativeHostGateTests : IDisposable
 
     private async Task<PasswordVault> VaultAsync(string name)
     {
-        var vault = new PasswordVault(Path.Combine(_dir, name), new PlainKeystore(), kdfIterations: 1_000);
+        var vault = new PasswordVault(Path.Combine(_dir, name), new PasswordVaultTests.TestKeystore(), kdfIterations: 1_000);
         await vault.CreateAsync("correct horse battery".ToCharArray());
         return vault;
     }

@@ -1,24 +1,18 @@
 using MelveLia.App.Vault;
 using MelveLia.Crypto;
+using MelveLia.Tests.Crypto;
 
 namespace MelveLia.Tests.App.Organize;
 
 public sealed class OrganizeTests : IDisposable
 {
-    private sealed class PlainKeystore : IDeviceKeystore
-    {
-        public byte[] Wrap(byte[] secret) => secret;
-        public byte[] Unwrap(byte[] wrapped) => wrapped;
-        public bool CanUnwrap(byte[] wrapped) => true;
-    }
-
     private readonly string _dir = Directory.CreateTempSubdirectory("melvelia-organize-").FullName;
 
     public void Dispose() => Directory.Delete(_dir, true);
 
     private async Task<PasswordVault> VaultAsync(string name)
     {
-        var vault = new PasswordVault(Directory.CreateDirectory(Path.Combine(_dir, name)).FullName, new PlainKeystore(), kdfIterations: 1_000);
+        var vault = new PasswordVault(Directory.CreateDirectory(Path.Combine(_dir, name)).FullName, new PasswordVaultTests.TestKeystore(), kdfIterations: 1_000);
         await vault.CreateAsync("correct horse battery".ToCharArray());
         return vault;
     }

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -12,9 +11,6 @@ namespace MelveLia.Tests.App.Transfer;
 // runs as a plain process here; the low-integrity start is Windows-only), and the in-process CSV code.
 public class TransferTests
 {
-    private static string Fixture(string name, [CallerFilePath] string source = "") =>
-        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source)!, "..", "..", "Kdbx", "Fixtures", name));
-
     private static ImportReport Import(Helper host, string path, string password) =>
         KdbxHostImport.Run(host.Process.StandardInput.BaseStream, host.Process.StandardOutput.BaseStream,
             new KdbxOpenRequest(path, password), CancellationToken.None);
@@ -36,7 +32,7 @@ public class TransferTests
         using var host = new Helper();
         try
         {
-            var read = Import(host, Fixture("aes-argon2id.kdbx"), "test");
+            var read = Import(host, Helper.Fixture("aes-argon2id.kdbx"), "test");
             Assert.Equal("kdbx4", read.SourceFormat);
             Assert.False(KdbxHostImport.IsExport(read.SourceFormat));
             var db = read.Entries.Single(e => e.Title == "Prod DB");
@@ -83,8 +79,8 @@ public class TransferTests
     public void WrongPasswordIsBadCredentialsAndAMissingFileIsNot()
     {
         using var host = new Helper();
-        Assert.True(Assert.Throws<KdbxHostException>(() => Import(host, Fixture("aes-argon2id.kdbx"), "nope")).IsBadCredentials);
-        Assert.False(Assert.Throws<KdbxHostException>(() => Import(host, Fixture("none.kdbx"), "test")).IsBadCredentials);
+        Assert.True(Assert.Throws<KdbxHostException>(() => Import(host, Helper.Fixture("aes-argon2id.kdbx"), "nope")).IsBadCredentials);
+        Assert.False(Assert.Throws<KdbxHostException>(() => Import(host, Helper.Fixture("none.kdbx"), "test")).IsBadCredentials);
     }
 
     [Fact]
@@ -92,7 +88,7 @@ public class TransferTests
     {
         using var host = new Helper();
         host.Process.StandardOutput.BaseStream.Close();
-        Assert.IsType<ImportFormatException>(Record.Exception(() => Import(host, Fixture("aes-argon2id.kdbx"), "test")));
+        Assert.IsType<ImportFormatException>(Record.Exception(() => Import(host, Helper.Fixture("aes-argon2id.kdbx"), "test")));
     }
 
     [Fact]

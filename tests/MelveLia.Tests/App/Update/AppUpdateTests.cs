@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 using MelveLia.App;
 using MelveLia.App.Update;
+using MelveLia.Tests.Crypto.Clients;
 
 namespace MelveLia.Tests.App.Update;
 
@@ -11,14 +12,8 @@ public class AppUpdateTests
 {
     private const string Commit = "0123456789abcdef0123456789abcdef01234567";
 
-    private sealed class Handler(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-            => Task.FromResult(answer(request));
-    }
-
     private static Task<AppUpdateCheck> Fetch(Func<HttpRequestMessage, HttpResponseMessage> answer)
-        => new AppUpdateApi(new HttpClient(new Handler(answer)), "https://updates.example/").FetchLatestAsync(CancellationToken.None);
+        => new AppUpdateApi(new FakeServer((request, _) => answer(request)).Client(), "https://updates.example/").FetchLatestAsync(CancellationToken.None);
 
     [Fact]
     public async Task ManifestIsReadFromTheFeed()

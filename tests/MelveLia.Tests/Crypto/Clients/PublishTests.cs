@@ -7,17 +7,10 @@ namespace MelveLia.Tests.Crypto.Clients;
 
 public class PublishTests
 {
-    sealed class PlainKeystore : IDeviceKeystore
-    {
-        public byte[] Wrap(byte[] secret) => [.. secret];
-        public byte[] Unwrap(byte[] wrapped) => [.. wrapped];
-        public bool CanUnwrap(byte[] wrapped) => true;
-    }
-
     static async Task<PasswordVault> NewVault()
     {
         var dir = Directory.CreateTempSubdirectory("melvelia-clients").FullName;
-        var vault = new PasswordVault(Path.Combine(dir, "passwords-store.json"), new PlainKeystore(), kdfIterations: 1000);
+        var vault = new PasswordVault(Path.Combine(dir, "passwords-store.json"), new PasswordVaultTests.TestKeystore(), kdfIterations: 1000);
         await vault.CreateAsync("old passphrase".ToCharArray());
         return vault;
     }
