@@ -34,18 +34,11 @@ public sealed class AutoTypeSettings
     public void Reload()
     {
         Dictionary<string, string> values = new(StringComparer.Ordinal);
-        try
+        foreach (var line in (SettingFile.Read(FilePath) ?? "").Split('\n'))
         {
-            if (File.Exists(FilePath))
-            {
-                foreach (var line in File.ReadAllLines(FilePath))
-                {
-                    if (line.Split('=', 2, StringSplitOptions.TrimEntries) is [var key, var value])
-                        values[key] = value;
-                }
-            }
+            if (line.Split('=', 2, StringSplitOptions.TrimEntries) is [var key, var value])
+                values[key] = value;
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
 
         Enabled = values.GetValueOrDefault("enabled") != "false";
         PressEnter = values.GetValueOrDefault("enter") != "false";
@@ -56,8 +49,7 @@ public sealed class AutoTypeSettings
     {
         if (AutoTypeHotkey.Parse(hotkey) is null)
             throw new ArgumentException($"\"{hotkey}\" is not a hotkey Auto-Type can use.", nameof(hotkey));
-        Directory.CreateDirectory(_directory);
-        File.WriteAllText(FilePath, $"enabled={(enabled ? "true" : "false")}\nhotkey={hotkey}\nenter={(pressEnter ? "true" : "false")}\n");
+        SettingFile.Write(FilePath, $"enabled={(enabled ? "true" : "false")}\nhotkey={hotkey}\nenter={(pressEnter ? "true" : "false")}\n");
         (Enabled, _hotkey, PressEnter) = (enabled, hotkey, pressEnter);
     }
 }

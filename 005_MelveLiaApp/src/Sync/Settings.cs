@@ -11,12 +11,8 @@ public sealed class SiteOriginSettings(string path)
     /// <summary>The saved origin as written, even one sync refuses, so Settings can say which it is.</summary>
     public string ResolvedOrigin()
     {
-        try
-        {
-            string saved = File.Exists(path) ? File.ReadAllText(path).Trim() : "";
-            return saved.Length == 0 ? SiteOrigin.Production : SiteOrigin.Normalize(saved) ?? saved.TrimEnd('/');
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return SiteOrigin.Production; }
+        string saved = SettingFile.Read(path) ?? "";
+        return saved.Length == 0 ? SiteOrigin.Production : SiteOrigin.Normalize(saved) ?? saved.TrimEnd('/');
     }
 
     /// <summary>Points this PC at <paramref name="origin"/>; production clears the saved one.</summary>
@@ -24,8 +20,7 @@ public sealed class SiteOriginSettings(string path)
     {
         string normalized = SiteOrigin.Normalize(origin) ?? throw new ArgumentException("MelveLia does not know " + origin, nameof(origin));
         if (normalized == SiteOrigin.Production) { if (File.Exists(path)) File.Delete(path); return; }
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, normalized);
+        SettingFile.Write(path, normalized);
     }
 }
 
@@ -38,7 +33,6 @@ public sealed class KeepFilesSettings(string folder)
 
     public void Save(bool keep)
     {
-        Directory.CreateDirectory(folder);
-        File.WriteAllText(FilePath, keep ? "1" : "0");
+        SettingFile.Write(FilePath, keep ? "1" : "0");
     }
 }

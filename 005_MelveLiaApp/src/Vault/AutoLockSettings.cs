@@ -22,7 +22,7 @@ public sealed class AutoLockSettings(string directory)
     public bool LockOnHide => Read().Hide;
 
     /// <summary>No input for this long locks the vault; null never.</summary>
-    public TimeSpan? IdleTimeout => IdleMinutes > 0 ? TimeSpan.FromMinutes(IdleMinutes) : null;
+    public TimeSpan? IdleTimeout => Read().Idle is var minutes and > 0 ? TimeSpan.FromMinutes(minutes) : null;
 
     public void Save(int idleMinutes, bool lockOnHide)
     {

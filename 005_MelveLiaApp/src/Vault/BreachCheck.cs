@@ -32,8 +32,7 @@ public sealed class BreachCheck(string settingFile)
     /// <summary>Saves the switch; throws when the file cannot be written.</summary>
     public void Save(bool on)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(settingFile)!);
-        File.WriteAllText(settingFile, on ? "on" : "off");
+        SettingFile.Write(settingFile, on ? "on" : "off");
         if (!on) Forget();
     }
 

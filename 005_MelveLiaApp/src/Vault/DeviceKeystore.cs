@@ -193,8 +193,7 @@ public sealed class DeviceKeystore : IDeviceKeystore
 
         public void Save(bool on)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            File.WriteAllText(path, on ? "on" : "off");
+            SettingFile.Write(path, on ? "on" : "off");
         }
     }
 }

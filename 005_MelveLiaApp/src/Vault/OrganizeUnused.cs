@@ -17,7 +17,7 @@ public enum UnusedThreshold { SixMonths, OneYear, TwoYears, ThreeYears }
 /// </summary>
 public static class OrganizeUnused
 {
-    private const string SettingFile = "organize-unused.txt";
+    private const string FileName = "organize-unused.txt";
 
     public static IReadOnlyList<UnusedThreshold> Thresholds { get; } = Enum.GetValues<UnusedThreshold>();
 
@@ -48,18 +48,14 @@ public static class OrganizeUnused
     /// <summary>The threshold kept in the vault's folder; a year when none was set or it cannot be read.</summary>
     public static UnusedThreshold ReadSetting(string directory)
     {
-        try
-        {
-            return Enum.TryParse<UnusedThreshold>(File.ReadAllText(Path.Combine(directory, SettingFile)).Trim(), out var t)
-                && Enum.IsDefined(t) ? t : UnusedThreshold.OneYear;
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return UnusedThreshold.OneYear; }
+        return Enum.TryParse<UnusedThreshold>(SettingFile.Read(Path.Combine(directory, FileName)), out var t)
+            && Enum.IsDefined(t) ? t : UnusedThreshold.OneYear;
     }
 
     /// <summary>Keeps the threshold; a folder that refuses the write leaves it for this session only.</summary>
     public static void WriteSetting(string directory, UnusedThreshold threshold)
     {
-        try { File.WriteAllText(Path.Combine(directory, SettingFile), threshold.ToString()); }
+        try { File.WriteAllText(Path.Combine(directory, FileName), threshold.ToString()); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }
 
