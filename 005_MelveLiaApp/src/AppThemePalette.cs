@@ -24,6 +24,9 @@ internal static class AppThemePalette
     static readonly Lazy<IReadOnlyDictionary<string, (byte r, byte g, byte b)>> BrandDark =
         new(() => BrandTokens.Load(false));
 
+    internal static IReadOnlyDictionary<string, (byte r, byte g, byte b)> Brand(AppThemeKind kind) =>
+        kind == AppThemeKind.Light ? BrandLight.Value : BrandDark.Value;
+
     public static void Apply(AppThemeKind kind, ResourceDictionary? dict = null, string where = "Apply")
     {
         dict ??= Microsoft.UI.Xaml.Application.Current.Resources;
@@ -32,7 +35,7 @@ internal static class AppThemePalette
         if (kind == AppThemeKind.Light) Set(dict, "PineLeafBrush", 47, 143, 102);
         else Set(dict, "PineLeafBrush", 127, 215, 173);
 
-        var brand = kind == AppThemeKind.Light ? BrandLight.Value : BrandDark.Value;
+        var brand = Brand(kind);
         var painted = 0;
         foreach (var (key, id) in BrandTokens.Map)
         {
@@ -57,7 +60,7 @@ internal static class AppThemePalette
     /// <summary>The ground colour itself, for code that cannot read a brush resource.</summary>
     public static Windows.UI.Color PageColor(AppThemeKind kind)
     {
-        var brand = kind == AppThemeKind.Light ? BrandLight.Value : BrandDark.Value;
+        var brand = Brand(kind);
         if (!brand.TryGetValue("DkAppPage", out var c))
             return Windows.UI.Color.FromArgb(255, 0, 0, 0);
         return Windows.UI.Color.FromArgb(255, c.r, c.g, c.b);

@@ -1,5 +1,4 @@
 using System.Runtime.Versioning;
-using System.Security;
 using MelveLia.App.Reminders;
 using MelveLia.Crypto;
 using Windows.Data.Xml.Dom;
@@ -15,10 +14,7 @@ internal static class InstanceBlockedToast
     {
         ToastAumid.Ensure();
         var doc = new XmlDocument();
-        doc.LoadXml("<toast><visual><binding template=\"ToastGeneric\">"
-            + $"<text>{SecurityElement.Escape(SingleInstance.BlockedTitle)}</text>"
-            + $"<text>{SecurityElement.Escape(SingleInstance.BlockedBody)}</text>"
-            + "</binding></visual></toast>");
+        doc.LoadXml(ToastXml.Notice(SingleInstance.BlockedTitle, SingleInstance.BlockedBody, null, ""));
         ToastNotificationManager.CreateToastNotifier(ToastAumid.Id).Show(new ToastNotification(doc));
     }
 }

@@ -11,8 +11,8 @@ internal static class SelectionHighlight
 
     public static void Install()
     {
-        var colors = BrandTokens.Load(AppThemeSettings.Default.Resolved() == AppThemeKind.Light);
+        var colors = AppThemePalette.Brand(AppThemeSettings.Default.Resolved());
         if (!colors.TryGetValue("DkPinePrimary", out var pine)) return;
-        Application.Current.Resources[Key] = new SolidColorBrush(Windows.UI.Color.FromArgb(0xFF, pine.R, pine.G, pine.B));
+        Application.Current.Resources[Key] = new SolidColorBrush(Windows.UI.Color.FromArgb(0xFF, pine.r, pine.g, pine.b));
     }
 }
