@@ -73,7 +73,6 @@ public static class NativeHostManifest
             if (!origins.Contains(origin)) origins.Add(origin);
         }
 
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         DurableFile.WriteAllText(path, string.Concat(origins.Select(o => o + "\n")));
     }
 

@@ -91,7 +91,6 @@ public sealed class NativeHostPairings(string folder, Func<byte[], byte[]> prote
 
     private void Save(List<Pairing> all)
     {
-        Directory.CreateDirectory(folder);
         DurableFile.WriteAllText(Path, Convert.ToBase64String(protect(JsonSerializer.SerializeToUtf8Bytes(all))));
     }
 }

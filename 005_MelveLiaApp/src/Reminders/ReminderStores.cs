@@ -73,7 +73,6 @@ static class ReminderFiles
 
     public static void Write<T>(string path, T value)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         DurableFile.WriteAllText(path, JsonSerializer.Serialize(value, Options));
     }
 }
