@@ -304,13 +304,7 @@ public sealed partial class PasswordVault : ILocalStateAuthenticator, ILocalStat
                         {
                             // Bad typed key: count the shared guess, then
                             // refuse. No fallback to a stored device key.
-                            WithFileLock(() =>
-                            {
-                                _failedAttempts = (ReadDisk()?.FailedAttempts ?? _failedAttempts) + 1;
-                                _lockedUntilMs = 0;
-                                PersistThrottle();
-                                return 0;
-                            });
+                            CountFailedAttempt();
                             throw new UnlockFailedException("wrong secret key", ex);
                         }
                         typedSk = true;
@@ -338,13 +332,7 @@ public sealed partial class PasswordVault : ILocalStateAuthenticator, ILocalStat
                         .ConfigureAwait(false);
                     if (!adopted.HasValue)
                     {
-                        WithFileLock(() =>
-                        {
-                            _failedAttempts = (ReadDisk()?.FailedAttempts ?? _failedAttempts) + 1;
-                            _lockedUntilMs = 0;
-                            PersistThrottle();
-                            return 0;
-                        });
+                        CountFailedAttempt();
                         throw new UnlockFailedException(
                             !disk.SecretKeyPresent ? "wrong passphrase"
                             : typedSk ? "wrong passphrase or secret key"

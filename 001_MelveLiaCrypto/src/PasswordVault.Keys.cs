@@ -423,13 +423,7 @@ public sealed partial class PasswordVault
         }
         catch (CryptoException ex)
         {
-            WithFileLock(() =>
-            {
-                _failedAttempts = (ReadDisk()?.FailedAttempts ?? _failedAttempts) + 1;
-                _lockedUntilMs = 0;
-                PersistThrottle();
-                return 0;
-            });
+            CountFailedAttempt();
             throw new UnlockFailedException("wrong passphrase", ex);
         }
         finally

@@ -372,6 +372,15 @@ public sealed partial class PasswordVault
         WriteDisk(disk, null);
     }
 
+    // Counts one more wrong guess on top of what the store holds, and writes the throttle it brings.
+    private void CountFailedAttempt() => WithFileLock(() =>
+    {
+        _failedAttempts = (ReadDisk()?.FailedAttempts ?? _failedAttempts) + 1;
+        _lockedUntilMs = 0;
+        PersistThrottle();
+        return 0;
+    });
+
     private static string? RecoveryOrNull(string? wrapped) =>
         !string.IsNullOrEmpty(wrapped) && VaultEnvelopes.IsReadable(wrapped) ? wrapped : null;
 
