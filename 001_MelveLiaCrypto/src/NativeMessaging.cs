@@ -36,7 +36,7 @@ public static class NativeMessaging
     public static bool TryReadMessage(Stream stream, [NotNullWhen(true)] ref byte[]? frame)
     {
         Span<byte> header = stackalloc byte[4];
-        int got = ReadFully(stream, header);
+        int got = stream.ReadAtLeast(header, header.Length, throwOnEndOfStream: false);
         if (got == 0) return false;
         if (got < header.Length) throw new InvalidDataException("The stream ended inside a message's length.");
 
@@ -44,7 +44,7 @@ public static class NativeMessaging
         if (length > MaxMessageBytes) throw new InvalidDataException("A message of " + length + " bytes is over the limit.");
 
         if (frame is null || frame.Length != length) frame = new byte[length];
-        if (ReadFully(stream, frame) < frame.Length) throw new InvalidDataException("The stream ended inside a message.");
+        if (stream.ReadAtLeast(frame, frame.Length, throwOnEndOfStream: false) < frame.Length) throw new InvalidDataException("The stream ended inside a message.");
         return true;
     }
 
@@ -59,17 +59,5 @@ public static class NativeMessaging
         message.CopyTo(frame, 4);
         stream.Write(frame);
         stream.Flush();
-    }
-
-    private static int ReadFully(Stream stream, Span<byte> buffer)
-    {
-        int total = 0;
-        while (total < buffer.Length)
-        {
-            int n = stream.Read(buffer[total..]);
-            if (n == 0) break;
-            total += n;
-        }
-        return total;
     }
 }
