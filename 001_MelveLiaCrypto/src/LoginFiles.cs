@@ -28,6 +28,13 @@ public static class LoginFiles
     public static JsonObject? RecordOf(string? extras, string id) =>
         Records(Parse(extras)).FirstOrDefault(r => IdOf(r) == id)?.DeepClone() as JsonObject;
 
+    /// <summary><see cref="RecordOf"/> for each of <see cref="Ids"/>, from one reading of the extras.</summary>
+    public static IReadOnlyList<JsonObject> FileRecords(string? extras)
+    {
+        List<JsonObject> records = [.. Records(Parse(extras))];
+        return [.. records.Select(IdOf).OfType<string>().Select(id => (JsonObject)records.First(r => IdOf(r) == id).DeepClone())];
+    }
+
     /// <summary><paramref name="name"/>, or with " (2)", " (3)", ... before its extension when taken.</summary>
     public static string UniqueName(IEnumerable<string> used, string name)
     {

@@ -1,5 +1,3 @@
-using System.Text.Json.Nodes;
-
 namespace MelveLia.Crypto;
 
 /// <summary>
@@ -76,7 +74,7 @@ public static class OrganizeDuplicates
         var have = LoginWebsites.Of(kept).Select(w => w.Url.Trim()).ToHashSet(StringComparer.Ordinal);
         var added = others.SelectMany(LoginWebsites.Of).Where(w => have.Add(w.Url.Trim())).ToList();
         if (added.Count > 0) kept = LoginWebsites.With(kept, LoginWebsites.Of(kept).Concat(added.Select(w => w with { Url = w.Url.Trim() })));
-        var files = others.SelectMany(c => FileRecords(c.ExtrasJson)
+        var files = others.SelectMany(c => LoginFiles.FileRecords(c.ExtrasJson)
             .Select(r => Dkf1File.FromRecord(r) is { } file ? new MergeFile(c.Id, r, file) : null)).OfType<MergeFile>().ToList();
         return new DuplicateMerge(kept, others, [.. added.Select(w => w.Url.Trim())]) { Files = files };
     }
@@ -95,9 +93,6 @@ public static class OrganizeDuplicates
         var live = items.Where(e => !e.IsDeleted).SelectMany(e => LoginFiles.Keys(e.ExtrasJson)).Select(k => k.digest ?? k.name).ToHashSet(StringComparer.Ordinal);
         return bin.SelectMany(e => LoginFiles.Keys(e.ExtrasJson)).Count(k => !live.Contains(k.digest ?? k.name));
     }
-
-    private static IEnumerable<JsonObject> FileRecords(string? extras)
-        => LoginFiles.Ids(extras).Select(id => LoginFiles.RecordOf(extras, id)).OfType<JsonObject>();
 
     private static string User(LoginEntry entry) => entry.Username.Trim().ToLowerInvariant();
 

@@ -95,9 +95,7 @@ public static partial class VaultSyncService
     }
 
     private static IEnumerable<Dkf1File> FilesOf(IEnumerable<LoginEntry> entries) =>
-        entries.SelectMany(e => LoginFiles.Ids(e.ExtrasJson)
-            .Select(id => LoginFiles.RecordOf(e.ExtrasJson, id) is { } record ? Dkf1File.FromRecord(record) : null))
-            .OfType<Dkf1File>();
+        entries.SelectMany(e => LoginFiles.FileRecords(e.ExtrasJson)).Select(Dkf1File.FromRecord).OfType<Dkf1File>();
 
     // The file half of a sync: queued uploads sent, then the account told which blobs the rows now hold.
     private static async Task SyncFilesAsync(PasswordVault vault, AccountLink account, CancellationToken ct)

@@ -92,8 +92,8 @@ public static class KdbxHostExport
     // A login's files as its extras record them, each with the key that opens it.
     private static IEnumerable<(string Name, Dkf1File File)> FilesOf(LoginEntry entry)
     {
-        foreach (var id in LoginFiles.Ids(entry.ExtrasJson))
-            if (LoginFiles.RecordOf(entry.ExtrasJson, id) is { } record && Dkf1File.FromRecord(record) is { } file)
+        foreach (var record in LoginFiles.FileRecords(entry.ExtrasJson))
+            if (Dkf1File.FromRecord(record) is { } file)
                 yield return (record["name"]?.GetValue<string>() ?? "file", file);
     }
 

@@ -16,9 +16,9 @@ public sealed record LoginFileRow(Dkf1File? File, string Name, long Size, LoginF
         IReadOnlySet<string> missing, Func<string, bool> here)
     {
         var rows = new List<LoginFileRow>();
-        foreach (var id in LoginFiles.Ids(extras))
+        foreach (var record in LoginFiles.FileRecords(extras))
         {
-            var record = LoginFiles.RecordOf(extras, id)!;
+            var id = LoginFiles.IdOf(record)!;
             var file = Dkf1File.FromRecord(record);
             string name = record["name"] is JsonValue value && value.TryGetValue(out string? text) ? text : "";
             bool local = here(id);
