@@ -1,4 +1,3 @@
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace MelveLia.Crypto;
@@ -74,11 +73,5 @@ public static class LoginWebsites
     private static string? Text(JsonNode? node) =>
         node is JsonValue value && value.TryGetValue(out string? text) ? text : null;
 
-    private static JsonObject? Parse(string? extras)
-    {
-        if (string.IsNullOrEmpty(extras))
-            return new JsonObject();
-        try { return JsonNode.Parse(extras) as JsonObject; }
-        catch (JsonException) { return null; }
-    }
+    private static JsonObject? Parse(string? extras) => PasswordVault.ParseObject(extras);
 }

@@ -412,7 +412,8 @@ public sealed partial class PasswordVault
     private static T PickChanged<T>(T mine, T opened, T theirs) =>
         EqualityComparer<T>.Default.Equals(mine, opened) ? theirs : mine;
 
-    private static JsonObject? ParseObject(string? json)
+    // An item's extras: an empty object for none, null when they are not a JSON object.
+    internal static JsonObject? ParseObject(string? json)
     {
         if (string.IsNullOrEmpty(json))
             return new JsonObject();
