@@ -135,15 +135,20 @@ public sealed partial class PasswordVault
         }
         WithFileLock(() =>
         {
-            DiskStore current = ReadDisk() ?? throw new UnlockFailedException("no vault on disk");
-            current.Salt = salt;
-            current.KdfSpec = keyring.KdfSpec;
-            current.WrappedVk = keyring.WrappedDek;
-            current.WrappedRecovery = RecoveryOrNull(keyring.WrappedRecovery);
-            WriteDisk(current, vk);
+            StoreKeyring(ReadDisk() ?? throw new UnlockFailedException("no vault on disk"), salt, keyring, vk);
             return 0;
         });
         return new ChangedWrap(vk, keyring);
+    }
+
+    // The store takes the keyring's wrap of this vault's key, with its salt, KDF and recovery envelope.
+    private void StoreKeyring(DiskStore disk, byte[] salt, SyncKeyring keyring, byte[] vk)
+    {
+        disk.Salt = salt;
+        disk.KdfSpec = keyring.KdfSpec;
+        disk.WrappedVk = keyring.WrappedDek;
+        disk.WrappedRecovery = RecoveryOrNull(keyring.WrappedRecovery);
+        WriteDisk(disk, vk);
     }
 
     // What a new vault starts with, so the list is not empty the first time it opens.
@@ -243,12 +248,7 @@ public sealed partial class PasswordVault
             byte[] salt = Dkp1.Unb64(keyring.SaltB64);
             WithFileLock(() =>
             {
-                DiskStore disk = ReadDisk() ?? throw new InvalidOperationException("missing store");
-                disk.Salt = salt;
-                disk.KdfSpec = keyring.KdfSpec;
-                disk.WrappedVk = keyring.WrappedDek;
-                disk.WrappedRecovery = RecoveryOrNull(keyring.WrappedRecovery);
-                WriteDisk(disk, lease.Bytes);
+                StoreKeyring(ReadDisk() ?? throw new InvalidOperationException("missing store"), salt, keyring, lease.Bytes);
                 return 0;
             });
         }
