@@ -107,7 +107,8 @@ public static class SiteOrigin
         kept.Add($"{NativeClientParam}={NativeClientWindows}");
         if (passwordsOff) kept.Add($"{PasswordsParam}={PasswordsOff}");
         var path = string.IsNullOrEmpty(uri.AbsolutePath) ? "/" : uri.AbsolutePath;
-        return Scheme + uri.Host.ToLowerInvariant() + path + "?" + string.Join("&", kept);
+        return uri.GetComponents(UriComponents.SchemeAndServer, UriFormat.UriEscaped)
+            + path + "?" + string.Join("&", kept) + uri.Fragment;
     }
 
     /// <summary>Label for an origin: the two names a user recognises, then the bare origin.</summary>
