@@ -66,8 +66,6 @@ internal static class AppThemePalette
         return Windows.UI.Color.FromArgb(255, c.r, c.g, c.b);
     }
 
-    static bool _fieldLookInstalled;
-
     /// <summary>
     /// Stamps a dialog with the resolved app theme so its chrome follows the choice.
     ///
@@ -101,7 +99,7 @@ internal static class AppThemePalette
     /// <summary>Fills the active resource scope with generated field tokens.</summary>
     static void ApplyFieldLook(ResourceDictionary dict)
     {
-        if (_fieldLookInstalled || HighContrastOn()) return;
+        if (HighContrastOn()) return;
         var transparent = new SolidColorBrush(Microsoft.UI.Colors.Transparent);
         foreach (var (key, source) in FieldLook.Brushes)
             dict[key] = source == "Transparent" ? transparent : dict[source];
@@ -113,7 +111,6 @@ internal static class AppThemePalette
             if (dict[source] is SolidColorBrush b)
                 dict[key] = Windows.UI.Color.FromArgb(
                     (byte)Math.Round(255 * alpha), b.Color.R, b.Color.G, b.Color.B);
-        _fieldLookInstalled = true;
     }
 
     /// <summary>Field focus accent: the theme's Pine, or the system highlight colour under High Contrast.</summary>
