@@ -17,7 +17,7 @@ public enum TrayRole { Combined, Site, Passwords }
 public sealed class AppTray : IDisposable
 {
     private const uint WmApp = 0x8000, CallbackMessage = WmApp + 1;
-    private const uint WmLButtonUp = 0x0202, WmContextMenu = 0x007B, WmRButtonUp = 0x0205, NinBalloonUserClick = 0x0405;
+    private const uint WmLButtonUp = 0x0202, WmContextMenu = 0x007B, NinBalloonUserClick = 0x0405;
     private const uint NimAdd = 0, NimModify = 1, NimDelete = 2, NimSetVersion = 4, NotifyIconVersion4 = 4;
     private const uint NifMessage = 1, NifIcon = 2, NifTip = 4, NifInfo = 0x10, NifShowTip = 0x80;
     private const uint NiifUser = 4, NiifNoSound = 0x10;
@@ -131,7 +131,7 @@ public sealed class AppTray : IDisposable
         switch (message)
         {
             case WmLButtonUp: Open(); break;
-            case WmContextMenu or WmRButtonUp: ShowMenu(x, y); break;
+            case WmContextMenu: ShowMenu(x, y); break;
             case NinBalloonUserClick when _reminderUrl is { } url: ReminderOpened?.Invoke(this, url); break;
         }
     }
