@@ -229,10 +229,10 @@ public static partial class VaultSyncService
         var account = JsonSerializer.Deserialize<AccountReply>(body) ?? throw new JsonException("empty account answer");
         var read = await Renewal.ExclusiveAsync(() =>
         {
-            var now = LoadSession() ?? session;
-            var next = now with { Email = account.Email, UserId = account.UserId, Passwords = account.Passwords };
-            SaveSession(next);
-            return (Before: now.Passwords, After: next);
+            var now = LoadSession();
+            var next = (now ?? session) with { Email = account.Email, UserId = account.UserId, Passwords = account.Passwords };
+            if (now is not null) SaveSession(next);
+            return (Before: now?.Passwords ?? next.Passwords, After: next);
         }).ConfigureAwait(false);
         if (read.Before != read.After.Passwords) PasswordsEntitlementChanged?.Invoke();
         return read.After;

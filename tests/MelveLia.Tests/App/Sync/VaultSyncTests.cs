@@ -168,6 +168,12 @@ public class VaultSyncTests
             Assert.Equal(DisconnectOutcome.ForgottenHere, await VaultSyncService.DisconnectAsync());
             Assert.False(VaultSyncService.IsConnected);
             Assert.Null(await VaultSyncService.TryAccessTokenAsync());
+
+            // Signing out while the account is still being read leaves the PC signed out.
+            Connected(pc.Dir);
+            _account.Before = r => { if (r.RequestUri!.AbsolutePath.EndsWith("/account")) VaultSyncService.DisconnectAsync().Wait(); return null; };
+            await VaultSyncService.RefreshAccountEmailAsync();
+            Assert.False(VaultSyncService.IsConnected);
         }
         finally { VaultSyncService.PasswordsEntitlementChanged = null; }
     }
