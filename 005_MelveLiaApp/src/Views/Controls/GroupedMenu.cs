@@ -171,7 +171,10 @@ internal sealed class GroupedMenu
         };
 
         FadeInAndOut(flyout);
-        Carriers.Add(carrier);
+        if (!owned)
+        {
+            Carriers.Add(carrier);
+        }
         return carrier;
     }
 
