@@ -231,7 +231,7 @@ public sealed partial class ListPane : UserControl
             KindName = entry.IsLogin ? "" : ItemKinds.Find(entry.Kind)?.Name ?? "",
             MonogramVisibility = entry.IsLogin ? Visibility.Visible : Visibility.Collapsed,
             KindVisibility = entry.IsLogin ? Visibility.Collapsed : Visibility.Visible,
-            TotpVisibility = hasTotp && entry.IsDeleted ? Visibility.Visible : Visibility.Collapsed,
+            TotpVisibility = hasTotp && !entry.IsDeleted ? Visibility.Visible : Visibility.Collapsed,
             BreachedVisibility = health.IsBreached(entry.Id) ? Visibility.Visible : Visibility.Collapsed,
             WeakVisibility = health.IsWeak(entry.Id) ? Visibility.Visible : Visibility.Collapsed,
             ReusedVisibility = health.IsReused(entry.Id) ? Visibility.Visible : Visibility.Collapsed,
