@@ -57,6 +57,7 @@ public partial class App : Application
         AppThemeSettings.Default.Set(kind);
         try { AppThemePalette.Apply(kind, Resources); }
         catch (Exception ex) { CrashReport.Show("theme apply", ex); return; }
+        SelectionHighlight.Install();
         if (_window is MainWindow main) main.ApplyElementTheme(ToElementTheme(kind));
         _autoType?.ApplyTheme();
     }
