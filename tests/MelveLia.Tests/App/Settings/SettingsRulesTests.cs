@@ -11,7 +11,7 @@ public class SettingsRulesTests
 
     private static XDocument SettingsXaml([CallerFilePath] string source = "") =>
         XDocument.Load(Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source)!, "..", "..", "..", "..",
-            "005_MelveLiaApp", "src", "Views", "Panes", "SettingsView.xaml")));
+            "MelveLia.App", "src", "Views", "Panes", "SettingsView.xaml")));
 
     // The search opens a row's page and brings the row into view by its name (SettingsView.Open).
     [Fact]

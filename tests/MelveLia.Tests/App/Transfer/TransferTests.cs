@@ -19,7 +19,7 @@ public class TransferTests
     public void TheAppsBuildPutsItsHelpersBesideItAndPinsTheKdbxHostItPutThere()
     {
         // MelveLia.App's output folder, in this test's configuration and framework.
-        string app = AppContext.BaseDirectory.Replace(Path.Combine("tests", "MelveLia.Tests"), "005_MelveLiaApp");
+        string app = AppContext.BaseDirectory.Replace(Path.Combine("tests", "MelveLia.Tests"), "MelveLia.App");
         Assert.All(new[] { "melvelia-proxy.exe", "melvelia-update-splash.exe" }, exe => Assert.True(File.Exists(Path.Combine(app, exe)), exe));
         using var host = File.OpenRead(Path.Combine(app, KdbxHostPin.HostFileName));
         Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(host)), KdbxHostPin.Expected());
