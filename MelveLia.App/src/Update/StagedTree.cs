@@ -4,7 +4,7 @@ namespace MelveLia.App.Update;
 
 /// <summary>
 /// Hashes the staged update tree so the helper can refuse a payload rewritten
-/// after staging (HLD sec.9.3 gate 4).
+/// after staging.
 /// </summary>
 internal static class StagedTree
 {

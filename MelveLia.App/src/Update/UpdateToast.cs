@@ -5,7 +5,7 @@ using Windows.UI.Notifications;
 namespace MelveLia.App.Update;
 
 /// <summary>
-/// The "restart to update" toast (HLD sec.21.8). It exists because a buffered
+/// The "restart to update" toast. It exists because a buffered
 /// update has nothing to draw it: no caller holds a window open watching
 /// <c>FileActivated</c>, and the in-app path only works while one is. The toast
 /// points back at this process, so clicking it raises or opens the app and the
@@ -168,7 +168,7 @@ internal static class UpdateToast
     }
 
     /// <summary>
-    /// A manual check's result (HLD sec.21.7). Those checks run with no workspace
+    /// A manual check's result. Those checks run with no workspace
     /// window, so without this the reply lands in a card the workspace may not
     /// have. Clicking the toast opens About.
     /// </summary>
@@ -216,7 +216,7 @@ internal static class UpdateToast
     private static ToastNotification? _check;
 
     /// <summary>
-    /// A download shown with its progress bar (HLD sec.21.9). A download is long on
+    /// A download shown with its progress bar. A download is long on
     /// a first-time update, and the main window's banner vanishes when that window
     /// closes or a theme swap rebuilds the shell. A toast belongs to Windows and
     /// outlives all of that, so this is the durable surface.
