@@ -41,13 +41,13 @@ public static class NativeHostRegistration
 
         // Both places the extension ids might be read from: beside the app install,
         // and in the vault directory.
-        var roomIds = NativeHostManifest.LoadExtensionIds(
+        var extensionIds = NativeHostManifest.LoadExtensionIds(
             Path.Combine(directory, "native-host", "allowed-origins.txt"),
             Path.Combine(VaultPaths.DirectoryPath, "native-host-allowed-origins.txt"));
 
         // Keys and files this build no longer wants are removed before the new ones
         // are written.
-        var plan = NativeHostManifest.RegistrationPlan(proxyExe, roomIds);
+        var plan = NativeHostManifest.RegistrationPlan(proxyExe, extensionIds);
 
         DeleteKeys(plan.KeysToRemove);
 
