@@ -107,9 +107,9 @@ internal sealed class UpdateDownloadNotice : IDisposable
     /// </summary>
     internal static string Status(double fraction, string? bytes)
     {
-        return fraction < UpdateStageProgress.Band(UpdateStage.Download).Item1
+        return fraction < UpdateStageProgress.Band(UpdateStage.Download).End
             ? bytes ?? "Downloading"
-            : fraction < UpdateStageProgress.Band(UpdateStage.Verify).Item1 ? "Verifying" : "Unpacking";
+            : fraction < UpdateStageProgress.Band(UpdateStage.Verify).End ? "Verifying" : "Unpacking";
     }
 
     public void Dispose()
