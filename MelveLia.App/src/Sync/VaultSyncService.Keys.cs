@@ -177,10 +177,10 @@ public static partial class VaultSyncService
                 .ConfigureAwait(false);
             File.Delete(VaultPaths.SyncStateFile);
             NoteSyncedWrap(keyring.WrappedDek);
-            byte[]? sk;
-            try { sk = SecretKeyKit.Parse(secretKeyText.Trim()); }
-            catch (Exception) { sk = null; }
-            return new AdoptedVault(adopted, sk);
+            byte[]? secretKey;
+            try { secretKey = SecretKeyKit.Parse(secretKeyText.Trim()); }
+            catch (Exception) { secretKey = null; }
+            return new AdoptedVault(adopted, secretKey);
         }
         catch (PasswordApiException ex) when (ex.Error == NotIncludedWord)
         {
