@@ -26,8 +26,7 @@ internal sealed class ScheduledToastArmer
     {
         try
         {
-            var schedule = Notifier().GetScheduledToastNotifications();
-            return schedule
+            return Notifier().GetScheduledToastNotifications()
                 .Where(t => string.Equals(t.Group, Group, StringComparison.Ordinal))
                 .Select(t => t.Id)
                 .Where(id => !string.IsNullOrEmpty(id))
