@@ -5,9 +5,9 @@ namespace MelveLia.App.Reminders;
 
 internal sealed class ReminderPump : IDisposable
 {
-    private static readonly nuint RefreshId = unchecked((nuint)1);
-    private static readonly nuint FireId = unchecked((nuint)2);
-    private static readonly nuint TakeBackId = unchecked((nuint)3);
+    private static readonly nuint RefreshId = 1;
+    private static readonly nuint FireId = 2;
+    private static readonly nuint TakeBackId = 3;
 
     private readonly Queue<Action> _posted = new();
     private nint _hwnd;
