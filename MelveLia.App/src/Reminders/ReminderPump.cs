@@ -47,8 +47,7 @@ internal sealed class ReminderPump : IDisposable
             return;
         }
 
-        var ms = ClampMs(period);
-        Native.SetTimer(_hwnd, RefreshId, ms, nint.Zero);
+        Native.SetTimer(_hwnd, RefreshId, ClampMs(period), nint.Zero);
     }
 
     public void ArmFire(TimeSpan delay)
@@ -58,8 +57,7 @@ internal sealed class ReminderPump : IDisposable
             return;
         }
 
-        var ms = ClampMs(delay);
-        Native.SetTimer(_hwnd, FireId, ms, nint.Zero);
+        Native.SetTimer(_hwnd, FireId, ClampMs(delay), nint.Zero);
     }
 
     public void CancelFire()
