@@ -116,8 +116,7 @@ public sealed class NativeHostServer : IDisposable
                 pipe.WaitForConnectionAsync(cancel).GetAwaiter().GetResult();
                 var served = pipe;
                 pipe = null;
-                var task = Task.Run(() => ServeClient(served, cancel), cancel);
-                _ = task; // the serving task owns the disposal from here
+                _ = Task.Run(() => ServeClient(served, cancel), cancel); // the serving task owns the disposal from here
             }
             catch (OperationCanceledException)
             {
@@ -198,8 +197,7 @@ public sealed class NativeHostServer : IDisposable
     {
         if (!PasswordsAccess.Available)
         {
-            var off = NativeHostProtocol.ErrorJson("app not running");
-            return off;
+            return NativeHostProtocol.ErrorJson("app not running");
         }
         NativeHostRequest? request = null;
         try { request = NativeHostProtocol.ParseRequest(json); } catch { }
