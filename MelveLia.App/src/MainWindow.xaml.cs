@@ -311,8 +311,7 @@ public sealed partial class MainWindow : Window
             var scale = WindowDpi.ScaleOf(this);
             if (WindowPlacement.Load() is { } saved)
             {
-                var monitoring = WorkAreaFor(saved);
-                if (monitoring is { } work)
+                if (WorkAreaFor(saved) is { } work)
                 {
                     var applied = FitAndPlace(saved, work, scale);
                     // A second pass must land where the first did; log it when it doesn't.
@@ -356,9 +355,8 @@ public sealed partial class MainWindow : Window
     // where it went.
     WindowFit.Rect FitAndPlace(WindowPlacement.Rect saved, WindowFit.Rect work, double scale)
     {
-        var zone = WindowFrame.InvisibleBorderOf(this);
         var fitted = WindowFit.OnWorkArea(
-            new(saved.X, saved.Y, saved.Width, saved.Height), work, zone,
+            new(saved.X, saved.Y, saved.Width, saved.Height), work, WindowFrame.InvisibleBorderOf(this),
             (int)Math.Round(HeadingBelowDips * scale),
             (int)Math.Round(MinHeightDips * scale));
         WindowDpi.PlaceInPixels(
@@ -403,8 +401,8 @@ public sealed partial class MainWindow : Window
     {
         try
         {
-            var id = new global::Windows.Graphics.RectInt32(rect.X, rect.Y, rect.Width, rect.Height);
-            var area = DisplayArea.GetFromRect(id, DisplayAreaFallback.None);
+            var area = DisplayArea.GetFromRect(
+                new global::Windows.Graphics.RectInt32(rect.X, rect.Y, rect.Width, rect.Height), DisplayAreaFallback.None);
             if (area is null)
                 return null;
             var work = area.WorkArea;
