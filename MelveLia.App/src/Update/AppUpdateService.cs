@@ -318,8 +318,8 @@ public sealed class AppUpdateService : IDisposable
         try
         {
             Directory.CreateDirectory(VaultPaths.UpdatesDirectory);
-            var script_holder = Path.Combine(VaultPaths.UpdatesDirectory, "update.cmd");
-            File.WriteAllText(script_holder, script);
+            var scriptPath = Path.Combine(VaultPaths.UpdatesDirectory, "update.cmd");
+            File.WriteAllText(scriptPath, script);
         }
         catch (Exception ex)
         {
