@@ -694,9 +694,9 @@ public sealed class NativeReminderService : IDisposable
 
         var armed = ToastPlanner.Reconcile(remembered, onSchedule, planned);
 
-        const int controlLen = 2048;
+        const int armCap = 2048;
         armed = RingStranded(armed, baked, now, due);
-        var planEntries = ToastPlanner.Plan(planned, armed, now, controlLen);
+        var planEntries = ToastPlanner.Plan(planned, armed, now, armCap);
         var entries = CarryOut(planEntries);
 
         _armed = ToastPlanner.StampZone(
