@@ -17,7 +17,7 @@ public static class PassphraseScoring
         PassphraseStrength.Weak   => "Weak · long enough",
         PassphraseStrength.Fair   => "Fair · long enough",
         PassphraseStrength.Strong => "Strong · long enough",
-        _ => $"Too short · needs at least {10}",
+        _ => $"Too short · needs at least {PasswordGenerator.MinPassphraseLength}",
     };
 
     public static string Caption(PassphraseStrength strength, bool acted)
