@@ -570,7 +570,7 @@ public sealed partial class VaultController
     /// <summary>Raises the dismissible "Copied" notice, on the UI thread.</summary>
     private void RaiseCopied(string what, string title)
     {
-        var notice = new CopyNotice(what, title, TimeSpan.FromMilliseconds(20000));
+        var notice = new CopyNotice(what, title, TimeSpan.FromMilliseconds(ClipboardGuard.TimeoutMs));
         if (_ui.HasThreadAccess)
             Copied();
         else
