@@ -51,7 +51,7 @@ internal sealed class AutoLockWatch : IDisposable
     private static readonly TimeSpan MaxIdlePoll = TimeSpan.FromSeconds(30);
 
     /// <summary>The timer id used for idle polling.</summary>
-    private static readonly nuint IdleTimerId = (nuint)1;
+    private static readonly nuint IdleTimerId = 1;
 
     // Held in a static field so the function pointer handed to the window class stays valid.
     private static readonly Native.WndProc WndProcKeepAlive = new(StaticWndProc);
