@@ -34,8 +34,7 @@ public sealed class ClipboardGuard
         // Very occasionally Windows reports the clipboard as being held by someone else for a
         // moment. One retry is enough; beyond that it is not a transient.
         var options = new ClipboardContentOptions { IsAllowedInHistory = false, IsRoamable = false };
-        var content = Package(label, value);
-        if (!Clipboard.SetContentWithOptions(content, options) && !Clipboard.SetContentWithOptions(Package(label, value), options))
+        if (!Clipboard.SetContentWithOptions(Package(label, value), options) && !Clipboard.SetContentWithOptions(Package(label, value), options))
         {
             return false;
         }
