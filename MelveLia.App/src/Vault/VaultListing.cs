@@ -28,7 +28,7 @@ public static class VaultListing
             return false;
         }
 
-        bool shown = filter.Kind switch
+        return filter.Kind switch
         {
             VaultFilterKind.Favorites => entry.IsFavorite,
             VaultFilterKind.Totp => !string.IsNullOrWhiteSpace(entry.TotpSecret),
@@ -54,8 +54,6 @@ public static class VaultListing
                 !VaultArchive.IsArchived(entry),
             _ => true
         };
-
-        return shown;
     }
 
     /// <summary>Whether an entry matches the search text, case-insensitively.
