@@ -93,8 +93,7 @@ public sealed partial class VaultController
         SetBusy(true);
         try
         {
-            var recovered = await VaultWorkAsync(() => RecoverLocalVaultAsync(secret)).ConfigureAwait(false);
-            _recovered = recovered;
+            _recovered = await VaultWorkAsync(() => RecoverLocalVaultAsync(secret)).ConfigureAwait(false);
             Apply(() => SetBusy(false));
             return null;
         }
