@@ -68,9 +68,9 @@ public sealed partial class VaultController
     private async Task<VaultLists> ReadListsAsync()
     {
         var live = await _vault.ListAsync().ConfigureAwait(false);
-        var config = await _vault.ListItemsAsync().ConfigureAwait(false);
+        var items = await _vault.ListItemsAsync().ConfigureAwait(false);
         var bin = await _vault.ListDeletedItemsAsync().ConfigureAwait(false);
-        return new VaultLists(live, config, bin);
+        return new VaultLists(live, items, bin);
     }
 
     private void SetEntries(VaultLists lists)
