@@ -157,8 +157,8 @@ public sealed partial class VaultController
     {
         var seeds = new List<KeyValuePair<string, long>>();
         foreach (var (rowId, id) in outcome.AddedIds)
-            if (usedAt.TryGetValue(rowId, out var items))
-                seeds.Add(new KeyValuePair<string, long>(id, items));
+            if (usedAt.TryGetValue(rowId, out var usedAtMs))
+                seeds.Add(new KeyValuePair<string, long>(id, usedAtMs));
         if (seeds.Count == 0) return;
         try
         {
