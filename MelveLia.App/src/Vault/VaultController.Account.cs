@@ -73,8 +73,8 @@ public sealed partial class VaultController
                 var s = await _vault.SaveEditedAsync(entry, opened).ConfigureAwait(false);
                 return (s, await ReadListsAsync().ConfigureAwait(false));
             }).ConfigureAwait(false);
-            var forgot = HistoryWords.ReplacedPassword(save.Before, opened, entry, save.Saved);
-            var changed = forgot ? " The old password is in its history." : "";
+            var passwordReplaced = HistoryWords.ReplacedPassword(save.Before, opened, entry, save.Saved);
+            var changed = passwordReplaced ? " The old password is in its history." : "";
             var shown = "Saved." + changed + DescribeMerge(save);
             ApplyIfUnlocked(() =>
             {
