@@ -62,8 +62,7 @@ public sealed record FileLedger
 	/// earlier row for the same blob id.</summary>
 	public FileLedger WithUpload(FileLedgerUpload u)
 	{
-		FileLedger next = this with { Uploads = [.. Uploads.Where(x => x.Id != u.Id), u] };
-		return next;
+		return this with { Uploads = [.. Uploads.Where(x => x.Id != u.Id), u] };
 	}
 
 	/// <summary>Drops the part-push row for <paramref name="blobId"/> —
@@ -71,19 +70,17 @@ public sealed record FileLedger
 	/// its upload id with it.</summary>
 	public FileLedger WithoutUpload(string blobId)
 	{
-		FileLedger next = this with { Uploads = [.. Uploads.Where(x => x.Id != blobId)] };
-		return next;
+		return this with { Uploads = [.. Uploads.Where(x => x.Id != blobId)] };
 	}
 
 	/// <summary>Records the server-issued upload id for
 	/// <paramref name="blobId"/> once the start request lands.</summary>
 	public FileLedger WithUploadId(string blobId, string uploadId)
 	{
-		FileLedger next = this with
+		return this with
 		{
 			Uploads = [.. Uploads.Select(x => x.Id == blobId ? x with { UploadId = uploadId } : x)],
 		};
-		return next;
 	}
 
 	/// <summary>Records the diff data for <paramref name="blobId"/>:
@@ -93,12 +90,11 @@ public sealed record FileLedger
 	/// produces.</summary>
 	public FileLedger WithAdded(string blobId, int? onlySince, int revAfter)
 	{
-		FileLedger next = this with
+		return this with
 		{
 			Uploads = [.. Uploads.Select(x =>
 				x.Id == blobId ? x with { OnlySince = onlySince, RevAfter = revAfter } : x)],
 		};
-		return next;
 	}
 
 	/// <summary>The base revision <paramref name="blobId"/>'s bytes may
@@ -140,8 +136,7 @@ public sealed record FileLedger
 	public FileLedger WithoutSettle(IReadOnlyCollection<FileLedgerSettle> done)
 	{
 		if (done.Count == 0) return this;
-		FileLedger next = this with { Settle = [.. Settle.Where(x => !done.Contains(x))] };
-		return next;
+		return this with { Settle = [.. Settle.Where(x => !done.Contains(x))] };
 	}
 
 	// Refusal bookkeeping ---------------------------------------------
@@ -150,19 +145,17 @@ public sealed record FileLedger
 	/// durable "do not redo".</summary>
 	public FileLedger WithRefused(FileLedgerRefused r)
 	{
-		FileLedger next = this with
+		return this with
 		{
 			Refused = [.. Refused.Where(x => x.Id != r.Id), r],
 		};
-		return next;
 	}
 
 	/// <summary>Drops the refusal for every named blob id.</summary>
 	public FileLedger WithoutRefused(IEnumerable<string> blobIds)
 	{
 		HashSet<string> ids = blobIds.ToHashSet(StringComparer.Ordinal);
-		FileLedger next = this with { Refused = [.. Refused.Where(x => !ids.Contains(x.Id))] };
-		return next;
+		return this with { Refused = [.. Refused.Where(x => !ids.Contains(x.Id))] };
 	}
 }
 
