@@ -87,11 +87,10 @@ public static class ItemHistory
 
         var a = ContentOf(PasswordVault.EncodeEntry(older with { ExtrasJson = Without(older.ExtrasJson) })) ?? [];
         var b = ContentOf(PasswordVault.EncodeEntry(newer with { ExtrasJson = Without(newer.ExtrasJson) })) ?? [];
-        var changed = a.Select(p => p.Key)
+        return a.Select(p => p.Key)
             .Union(b.Select(p => p.Key), StringComparer.Ordinal)
             .Where(k => !JsonNode.DeepEquals(a[k], b[k]) || a.ContainsKey(k) != b.ContainsKey(k))
             .Order(StringComparer.Ordinal).ToList();
-        return changed;
     }
 
     /// <summary>新版本的随机 id。</summary>
