@@ -27,11 +27,10 @@ public static class RecoveryCodeChange {
     // Captured once, up front.
     SyncKeyring local = vault.ExportSyncBundle().Keyring;
 
-    RemoteKeyring fetched = await PasswordApiRetry.SendAsync(
+    RemoteKeyring? remote = await PasswordApiRetry.SendAsync(
       c => api.GetKeyringAsync(c),
       reauthenticate,
       ct).ConfigureAwait(false);
-    RemoteKeyring? remote = fetched;
 
     if (remote == null) {
       // No account keyring at all: there is no other copy to collide with, so only the
