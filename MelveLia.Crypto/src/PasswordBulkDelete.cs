@@ -59,9 +59,9 @@ public static class PasswordBulkDelete
             foreach (string id in chunk)
             {
                 try
-                { long? t = expectedRevs != null && expectedRevs.TryGetValue(id, out int r) ? (long?)r : null;
+                { long? expectedRev = expectedRevs != null && expectedRevs.TryGetValue(id, out int r) ? (long?)r : null;
                     await PasswordApiRetry.SendAsync(
-                        c => client.DeleteEntryAsync(id, t, c), reauthenticate, ct).ConfigureAwait(false);
+                        c => client.DeleteEntryAsync(id, expectedRev, c), reauthenticate, ct).ConfigureAwait(false);
                 }
                 catch (PasswordApiException ex) when (ex.StatusCode == 409 && ex.Error == "rev_conflict")
                 {
