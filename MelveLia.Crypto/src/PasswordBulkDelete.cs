@@ -59,7 +59,7 @@ public static class PasswordBulkDelete
             foreach (string id in chunk)
             {
                 try
-                { long? expectedRev = expectedRevs != null && expectedRevs.TryGetValue(id, out int r) ? (long?)r : null;
+                { long? expectedRev = expectedRevs != null && expectedRevs.TryGetValue(id, out int r) ? r : null;
                     await PasswordApiRetry.SendAsync(
                         c => client.DeleteEntryAsync(id, expectedRev, c), reauthenticate, ct).ConfigureAwait(false);
                 }
