@@ -324,11 +324,11 @@ public sealed class LoginFileSync
             catch (PasswordApiException e) when (e.StatusCode == 403 && batchDeletes.Count > 0)
             {
                 if (batchCommits.Count == 0) continue;
-                var reply2 = await PasswordApiRetry.SendAsync(
+                var commitsReply = await PasswordApiRetry.SendAsync(
                     t => client.BatchAsync([.. batchCommits.Select(s => new FileCommit(s.EntryId, s.Id))],
                         [], t),
                     reauthenticate, ct).ConfigureAwait(false);
-                reply = new FileBatchReply { Commit = reply2.Commit };
+                reply = new FileBatchReply { Commit = commitsReply.Commit };
                 batchDeletes = [];
             }
             for (var i = 0; i < batchCommits.Count; i++)
