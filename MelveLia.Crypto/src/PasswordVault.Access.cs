@@ -218,8 +218,8 @@ public sealed partial class PasswordVault : ILocalStateAuthenticator, ILocalStat
     public async Task<IReadOnlyList<LoginEntry>> CreateAsync(char[] passphrase, byte[]? secretKey = null)
     {
         ArgumentNullException.ThrowIfNull(passphrase);
-        if (passphrase.Length < MaxArgon2idTime)
-            throw new ArgumentException($"passphrase must be at least {MaxArgon2idTime} characters", nameof(passphrase));
+        if (passphrase.Length < PasswordGenerator.MinPassphraseLength)
+            throw new ArgumentException($"passphrase must be at least {PasswordGenerator.MinPassphraseLength} characters", nameof(passphrase));
 
         var sk = secretKey is null ? SecretKeyKit.Generate() : (byte[])secretKey.Clone();
         if (sk.Length != 16) throw new ArgumentException("secret key must be 128-bit", nameof(secretKey));
