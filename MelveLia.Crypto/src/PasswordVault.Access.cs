@@ -222,7 +222,7 @@ public sealed partial class PasswordVault : ILocalStateAuthenticator, ILocalStat
             throw new ArgumentException($"passphrase must be at least {PasswordGenerator.MinPassphraseLength} characters", nameof(passphrase));
 
         var sk = secretKey is null ? SecretKeyKit.Generate() : (byte[])secretKey.Clone();
-        if (sk.Length != 16) throw new ArgumentException("secret key must be 128-bit", nameof(secretKey));
+        if (sk.Length != SecretKeyKit.Bytes) throw new ArgumentException("secret key must be 128-bit", nameof(secretKey));
         await _mutex.WaitAsync().ConfigureAwait(false);
         byte[] vk;
         IReadOnlyList<LoginEntry> samples;
