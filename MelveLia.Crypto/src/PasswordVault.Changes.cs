@@ -144,7 +144,7 @@ public sealed partial class PasswordVault : ILocalStateAuthenticator, ILocalStat
         var canary = Dkp1.RandomKey();
         try
         {
-            while (VaultEnvelopes.SealItem(canary, EncodeEntry(entry), entry.Id).Length > 64512)
+            while (VaultEnvelopes.SealItem(canary, EncodeEntry(entry), entry.Id).Length > ItemHistory.MaxSealedChars)
             {
                 var trimmed = ItemHistory.WithoutOldest(entry.ExtrasJson);
                 if (trimmed == null)
