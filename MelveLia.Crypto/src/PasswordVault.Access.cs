@@ -448,7 +448,7 @@ public sealed partial class PasswordVault : ILocalStateAuthenticator, ILocalStat
             ["user_name"] = passkey.UserName,
             ["user_display_name"] = passkey.UserName,
             ["private_key"] = passkey.PrivateKey,
-            ["alg"] = -7,
+            ["alg"] = Es256,
             ["title"] = passkey.Title,
             ["notes"] = row.Notes,
             ["folder"] = row.Folder,
