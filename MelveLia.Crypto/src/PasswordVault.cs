@@ -52,7 +52,7 @@ public sealed partial class PasswordVault : ILocalStateAuthenticator, ILocalStat
     public bool LocalStateTrusted { get; private set; } = true;
     private byte[]? _vaultKey;         // unwrapped only while unlocked
     private byte[]? _secretKey;        // unwrapped while unlocked
-    private readonly List<(string Id, string Kind)> _released = new();
+    private readonly List<(string EntryId, string FileId)> _released = new();
 
     private const string PasskeyKind = "passkey";
 
