@@ -608,7 +608,7 @@ public sealed partial class PasswordVault : ILocalStateAuthenticator, ILocalStat
         {
             using var lease = BorrowVaultKey();
             var vk = lease.Bytes;
-            var state = new DiscardDraftState { vault = this, loginId = loginId, draftId = draftId, password = password, vk = vk };
+            var state = new ChangeFromDraftState { vault = this, loginId = loginId, draftId = draftId, password = password, vk = vk };
             return WithFileLock(state.Run);
         }
         finally { _mutex.Release(); }

@@ -14,7 +14,7 @@ public sealed partial class PasswordVault : ILocalStateAuthenticator, ILocalStat
         }
     }
 
-    private sealed class DiscardDraftState
+    private sealed class ChangeFromDraftState
     {
         public PasswordVault vault;
         public string loginId;
