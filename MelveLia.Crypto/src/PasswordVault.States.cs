@@ -480,15 +480,15 @@ public sealed partial class PasswordVault : ILocalStateAuthenticator, ILocalStat
                     || scope.vault._items.ContainsKey(row.Id)
                     || scope.vault._opaque.ContainsKey(row.Id)
                     ? Guid.NewGuid().ToString() : row.Id;
-                var ms = VaultImport.SourceTime(row.UpdatedAtEpochMs, progress.now) ?? progress.now;
-                var cs = VaultImport.SourceTime(row.CreatedAtEpochMs, progress.now) ?? progress.now;
+                var updatedAt = VaultImport.SourceTime(row.UpdatedAtEpochMs, progress.now) ?? progress.now;
+                var createdAt = VaultImport.SourceTime(row.CreatedAtEpochMs, progress.now) ?? progress.now;
                 scope.vault._items[id] = scope.vault.Capped(row with
                 {
                     Id = id,
                     Rev = 1,
                     Seq = 1,
-                    UpdatedAtEpochMs = ms,
-                    CreatedAtEpochMs = cs,
+                    UpdatedAtEpochMs = updatedAt,
+                    CreatedAtEpochMs = createdAt,
                 }, null);
                 if (!string.IsNullOrEmpty(row.Id))
                     addedIds[row.Id] = id;
