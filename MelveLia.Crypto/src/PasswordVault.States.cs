@@ -425,7 +425,7 @@ public sealed partial class PasswordVault : ILocalStateAuthenticator, ILocalStat
             {
                 var rowFiles = entry.IsLogin && scope.files != null
                     && scope.files.TryGetValue(entry.Id, out var source)
-                    ? source.Files : (IReadOnlyList<ImportedFile>)Array.Empty<ImportedFile>();
+                    ? source.Files : Array.Empty<ImportedFile>();
                 var keys = ImportKey.FilesOf(rowFiles);
                 var key = ImportKey.Of(entry, keys, scope.masked);
                 if (!claimed.Add(key))
