@@ -300,10 +300,10 @@ public static class ItemHistory
     /// <summary>合并三份 extras 里的历史；读不出就原样返回 <paramref name="result"/>。</summary>
     internal static string? Merge(string result, string? opened, string mine, string theirs)
     {
-        if (Parse(result) is not JsonObject into || Parse(mine) is not JsonObject b || Parse(theirs) is not JsonObject c)
+        if (Parse(result) is not JsonObject into || Parse(mine) is not JsonObject m || Parse(theirs) is not JsonObject t)
             return result;
         var oldJson = opened == null ? null : Parse(opened);
-        return Merge(into, oldJson, b, c) ? into.ToJsonString(JsonOpts) : result;
+        return Merge(into, oldJson, m, t) ? into.ToJsonString(JsonOpts) : result;
     }
 
     /// <summary>
