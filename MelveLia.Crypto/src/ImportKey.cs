@@ -132,7 +132,7 @@ internal static class ImportKey
     static string? DigestOf(ImportedFile file)
     {
         return file.Bytes is { } bytes ? Dkp2.B64(SHA256.HashData(bytes))
-            : file.HostRef is { } hi ? "ref:" + hi.ToString(CultureInfo.InvariantCulture) : null;
+            : file.HostRef is { } hostRef ? "ref:" + hostRef.ToString(CultureInfo.InvariantCulture) : null;
     }
 
     /// <summary>
