@@ -2,9 +2,8 @@ namespace MelveLia.Crypto;
 
 /// <summary>
 /// A login's tags: one JSON array, bounded at 64 characters and 32 tags so a
-/// field that travels beside every record in the envelope stays small
-/// (B07-10).
-/// The favorite (B09-09) is the tag named Favorite: no second column, so
+/// field that travels beside every record in the envelope stays small.
+/// The favorite is the tag named Favorite: no second column, so
 /// every shelf can say FavoriteTag and two of them can never disagree.
 /// </summary>
 public static class ItemTags
@@ -44,7 +43,7 @@ public static class ItemTags
         var t = raw.Trim();
         if (t.Length > MaxLength)
         {
-            // truncate without splitting an emoji's surrogate pair (mig 64).
+            // truncate without splitting an emoji's surrogate pair.
             var cut = char.IsHighSurrogate(t[MaxLength - 1]) ? MaxLength - 1 : MaxLength;
             t = t[..cut].TrimEnd();
         }
@@ -56,7 +55,7 @@ public static class ItemTags
     {
         ArgumentNullException.ThrowIfNull(tags);
         // one comparer end to end: two spellings a later step treats as one
-        // tag must be one row here too, not a stamp with no edit (mig 64).
+        // tag must be one row here too, not a stamp with no edit.
         var seen = new HashSet<string>(Comparer);
         var unique = new List<string>();
         foreach (var tag in tags.SelectMany(Split))
@@ -84,8 +83,8 @@ public static class ItemTags
     }
 
     /// <summary>An import's tags with a tag named Favorite lifted out as the
-    /// flag it showed on a backup written before mig 56 (B09-09) — so an old
-    /// export sets a star instead of tagging the row "Favorite" (B09-09).
+    /// flag it showed on a backup written before mig 56 — so an old
+    /// export sets a star instead of tagging the row "Favorite".
     /// Tags = what the row carries; WasFavorite = whether it carried the
     /// Favorite tag.</summary>
     public static (TagList Tags, bool WasFavorite) FromImport(IEnumerable<string> tags)
@@ -100,7 +99,7 @@ public static class ItemTags
         tags is not null && tags.Any(t => Comparer.Equals(t, tag));
 
     /// <summary>
-    /// The merge a concurrent tag edit needs (B07-03). When only one side
+    /// The merge a concurrent tag edit needs. When only one side
     /// changed the tags since they were opened, that side wins. When both
     /// changed them, the union is kept, less every opened tag that either
     /// side removed.

@@ -1,13 +1,13 @@
 namespace MelveLia.Crypto;
 
 /// <summary>
-/// One tag's hand in a batch of logins' shelves (B11-06): how many live
+/// One tag's hand in a batch of logins' shelves: how many live
 /// logins hold it and which spelling is shown. The fold is the shelves' own
 /// comparer, so a login tagged HOME and one tagged Home count together.
 /// </summary>
 public sealed record TagCount(string Tag, int Count);
 
-/// <summary>The Tags manager's arithmetic (B11-06): the distinct tags live
+/// <summary>The Tags manager's arithmetic: the distinct tags live
 /// logins carry; the logins one tag holds; how many live logins hold it; and
 /// a rename or a removal done as one edited row per login holding the name,
 /// so the peers and the Relay hear it like any other edit.</summary>
@@ -76,8 +76,7 @@ public static class TagEdits
 
     /// <summary>The one single tag a manager edit, a Ctrl+Click toggle,
     /// and a bulk edit's toolbar box must agree on — checked before any
-    /// work, so nothing is filed when a comma or an empty box says no
-    /// (B11-06).</summary>
+    /// work, so nothing is filed when a comma or an empty box says no.</summary>
     public static string Checked(string name)
     {
         var parts = ItemTags.Split(name).ToList();
