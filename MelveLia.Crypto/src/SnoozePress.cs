@@ -5,14 +5,12 @@ namespace MelveLia.Crypto;
 
 /// <summary>
 /// The small payload carried by a snooze button on a reminder's toast – what the OS
-/// gives back when the button is pressed – and the rule for turning it into another one
-/// (flow 19).
+/// gives back when the button is pressed – and the rule for turning it into another one.
 ///
 /// It travels as the toast's launch arguments, so it must carry everything a later ring
 /// needs: the ring is rebuilt from this and from <see cref="SnoozedOccurrence"/> alone.
 /// Because a toast can survive into another identity scope, the payload names both the
-/// item and the signed-in user, and is checked against them before it is trusted (flow
-/// 10).
+/// item and the signed-in user, and is checked against them before it is trusted.
 ///
 /// The encoding is deliberately not JSON: Windows hands the arguments to us as one string,
 /// and the escaping here is the shape that survives that trip untouched and cannot

@@ -3,7 +3,7 @@ using System.Globalization;
 namespace MelveLia.Crypto;
 
 /// <summary>
-/// A snoozed occurrence's identity (flow 17).
+/// A snoozed occurrence's identity.
 ///
 /// A snoozed ring is the same calendar moment returning ten minutes later, so the
 /// client renders it without re-solving any recurrence. It therefore needs an
@@ -17,7 +17,7 @@ namespace MelveLia.Crypto;
 /// override, a dismissal, a completion or an edit found for "the occurrence" is found
 /// for every snooze of that occurrence without any survey knowing snoozes exist.
 /// rrule.js has no notion of this, and embedding the suffix in a date would be an ISO
-/// to local-civil conversion like the ones flow 17 exists to prevent.
+/// to local-civil conversion like the ones this identity exists to prevent.
 /// </summary>
 public static class SnoozedOccurrence
 {
@@ -54,13 +54,13 @@ public static class SnoozedOccurrence
 }
 
 /// <summary>
-/// The words a snooze button says, and the defaults (flow 19). <c>Snooze 10 min</c>
+/// The words a snooze button says, and the defaults. <c>Snooze 10 min</c>
 /// as a distinct labelled choice and never a timed default or an undo countdown –
 /// "Existing native 10-minutes-snooze behaviors are not acceptable".
 /// </summary>
 public static class SnoozeWords
 {
-    /// <summary>What a snooze does when its press carried no minutes (flow 20).</summary>
+    /// <summary>What a snooze does when its press carried no minutes.</summary>
     public const int DefaultMinutes = 10;
 
     /// <summary>
