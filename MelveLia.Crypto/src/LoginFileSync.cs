@@ -61,7 +61,7 @@ public sealed class LoginFileSync
         ArgumentNullException.ThrowIfNull(vault);
         ArgumentNullException.ThrowIfNull(logins);
         ArgumentNullException.ThrowIfNull(typeOf);
-        var bytesLeft = limits is null ? (RemoteFileLimits?)null
+        var bytesLeft = limits is null ? null
             : new RemoteFileLimits
             {
                 MaxFileBytes = limits.MaxFileBytes,
