@@ -28,7 +28,7 @@ public static partial class KdbxWriter
         {
             (XDocument xml, var tags) = KdbxXmlWriter.Build(options.DatabaseName,
                 entries, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), indexes);
-            KdbxXmlWriter.Protect(xml, 3u, key);
+            KdbxXmlWriter.Protect(xml, KdbxConstants.InnerStreamChaCha20, key);
             byte[] serialised = KdbxXmlWriter.Serialise(xml);
             try { uncompressed = Body(key, serialised, pool); }
             finally { CryptographicOperations.ZeroMemory(serialised); }
@@ -113,7 +113,7 @@ public static partial class KdbxWriter
         using var body = new MemoryStream((int)(xml.Length + expected + 128));
         try
         {
-            Field(body, 1, UInt32(3));
+            Field(body, 1, UInt32(KdbxConstants.InnerStreamChaCha20));
             Field(body, 2, innerStreamKey);
             foreach (byte[] file in pool)
             {
