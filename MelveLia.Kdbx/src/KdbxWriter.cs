@@ -26,7 +26,7 @@ public static partial class KdbxWriter
         byte[]? uncompressed = null, compressed = null;
         try
         {
-            (XDocument xml, var tags) = KdbxXmlWriter.Build(options.DatabaseName,
+            (XDocument xml, var warnings) = KdbxXmlWriter.Build(options.DatabaseName,
                 entries, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), indexes);
             KdbxXmlWriter.Protect(xml, KdbxConstants.InnerStreamChaCha20, key);
             byte[] serialised = KdbxXmlWriter.Serialise(xml);
@@ -43,7 +43,7 @@ public static partial class KdbxWriter
             return new VaultFile(file, new VaultInfo("kdbx4", "aes256-cbc", "argon2id"),
                 entries.Count,
                 (int)(options.Argon2MemoryBytes / 1048576),
-                (int)options.Argon2Iterations, tags, attached);
+                (int)options.Argon2Iterations, warnings, attached);
         }
         finally
         {
