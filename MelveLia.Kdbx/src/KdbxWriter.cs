@@ -85,17 +85,17 @@ public static partial class KdbxWriter
             {
                 attached++;
                 if (indexes.ContainsKey(attachment.Ref)) continue;
-                if (!files.TryGetValue(attachment.Ref, out byte[]? content_))
+                if (!files.TryGetValue(attachment.Ref, out byte[]? data))
                     throw new VaultException(VaultError.BadRequest,
                         "an entry names a file that was not attached");
-                string hash = Convert.ToHexString(SHA256.HashData(content_));
+                string hash = Convert.ToHexString(SHA256.HashData(data));
                 if (!content.TryGetValue(hash, out int at))
                 {
-                    total += content_.Length;
+                    total += data.Length;
                     if (total > 268_435_456L)
                         throw new VaultException(VaultError.TooLarge,
                             "those files are too large to write to one file");
-                    at = pool.Count; pool.Add(content_); content[hash] = at;
+                    at = pool.Count; pool.Add(data); content[hash] = at;
                 }
                 indexes[attachment.Ref] = at;
             }
