@@ -67,21 +67,21 @@ public static class OnePuxReader
         VaultInfo info = new("1pux", "none", "none");
         if (!files)
         {
-            (IReadOnlyList<VaultEntry> entries, IReadOnlyList<string> uncertain, int kindCount,
+            (IReadOnlyList<VaultEntry> entries, IReadOnlyList<string> uncertain, int attachments,
                     VaultContents.LeftOut leftOut) =
                 OnePuxJson.Read(document.RootElement, kinds, file: null, history);
-            return new VaultContents(info, entries, uncertain, kindCount, null, leftOut);
+            return new VaultContents(info, entries, uncertain, attachments, null, leftOut);
         }
 
         ZipFilePool pool = new(MaxFileBytes);
         try
         {
             Dictionary<string, List<(ZipArchiveEntry Entry, string Name)>> index = Index(archive);
-            (IReadOnlyList<VaultEntry> entries, IReadOnlyList<string> uncertain, int kindCount,
+            (IReadOnlyList<VaultEntry> entries, IReadOnlyList<string> uncertain, int attachments,
                 VaultContents.LeftOut leftOut) =
                 OnePuxJson.Read(document.RootElement, kinds,
                     descriptor => Take(descriptor, index, pool), history);
-            return new VaultContents(info, entries, uncertain, kindCount, pool.ToArray(), leftOut);
+            return new VaultContents(info, entries, uncertain, attachments, pool.ToArray(), leftOut);
         }
         catch
         {
