@@ -58,9 +58,9 @@ internal static class HostProtocol
                         obj.TryGetProperty("passkeys", out var p) && p.ValueKind == JsonValueKind.True);
 
                 case "entries":
-                    var o = OptionalInt(obj, "offset") ?? 0;
-                    var l = System.Math.Clamp(OptionalInt(obj, "limit") ?? 100, 1, 200);
-                    return new Request.Entries(o, l, OptionalBool(obj, "history") ?? true);
+                    var offset = OptionalInt(obj, "offset") ?? 0;
+                    var limit = System.Math.Clamp(OptionalInt(obj, "limit") ?? 100, 1, 200);
+                    return new Request.Entries(offset, limit, OptionalBool(obj, "history") ?? true);
 
                 case "create":
                     return new Request.Create(
