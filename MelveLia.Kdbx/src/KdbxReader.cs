@@ -62,9 +62,9 @@ public static class KdbxReader
         try
         {
             using var protectedValues = innerHeader.OpenProtectedValues();
-            var (entries, groups, protectedCount) =
+            var (entries, warnings, attachments) =
                 KdbxXml.Read(payload, protectedValues, binaries, history);
-            return new VaultContents(header.Info, entries, groups, protectedCount, binaries);
+            return new VaultContents(header.Info, entries, warnings, attachments, binaries);
         }
         catch
         {
