@@ -79,11 +79,11 @@ public sealed partial class Wordmark : UserControl
         }
 
         // The dark theme takes the dark artwork, every other theme the light one.
-        var light = ActualTheme == ElementTheme.Dark ? "melvelia-dark.svg" : "melvelia-light.svg";
+        var asset = ActualTheme == ElementTheme.Dark ? "melvelia-dark.svg" : "melvelia-light.svg";
 
         try
         {
-            Lockup.Source = new SvgImageSource(new System.Uri($"ms-appx:///Assets/Brand/{light}"));
+            Lockup.Source = new SvgImageSource(new System.Uri($"ms-appx:///Assets/Brand/{asset}"));
         }
         catch (System.Exception)
         {
