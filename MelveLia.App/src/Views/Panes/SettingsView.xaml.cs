@@ -739,10 +739,10 @@ public sealed partial class SettingsView : UserControl
     {
         if (_suppress || ThemeChoice.SelectedItem is not RadioButton { Tag: string tag })
             return;
-        var light = tag == "light" ? AppThemeKind.Light : AppThemeKind.Dark;
-        if (light == AppThemeSettings.Default.Resolved())
+        var theme = tag == "light" ? AppThemeKind.Light : AppThemeKind.Dark;
+        if (theme == AppThemeSettings.Default.Resolved())
             return;
-        App.Current.SetUiTheme(light);
+        App.Current.SetUiTheme(theme);
         BindTheme();
     }
 
