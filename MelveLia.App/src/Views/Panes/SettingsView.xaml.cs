@@ -686,9 +686,9 @@ public sealed partial class SettingsView : UserControl
     void BindUpdate(string origin)
     {
         var updates = App.Current.Updates;
-        var short_ = updates?.LocalCommitShort ?? "";
+        var commit = updates?.LocalCommitShort ?? "";
         var version = updates?.LocalVersion ?? "";
-        BuildText.Text = (version.Length > 0 ? version + " · " : "") + (short_.Length == 0 ? "(unstamped)" : short_) + " @ " + origin;
+        BuildText.Text = (version.Length > 0 ? version + " · " : "") + (commit.Length == 0 ? "(unstamped)" : commit) + " @ " + origin;
         // Notes for a pending update win; otherwise the notes of the running version are shown.
         var pendingNotes = updates?.PendingNotes ?? [];
         var notes = pendingNotes.Count > 0 ? pendingNotes : updates?.LocalNotes ?? [];
