@@ -104,12 +104,12 @@ public sealed partial class VaultPage : Page
         var list = !record;
         var inSettings = Vault.View == AppView.Settings;
         var showSidebar = !inSettings || App.Current.PasswordsOn;
-        var sidebarWidth = showSidebar ? 0 : _panes.Sidebar;
+        var hiddenSidebarWidth = showSidebar ? 0 : _panes.Sidebar;
         Rows.PageForm = recordIsPage;
         Sidebar.SetCompact(_panes.SidebarIsRail);
         Sidebar.Visibility = showSidebar ? Visibility.Visible : Visibility.Collapsed;
         SidebarColumn.Width = new GridLength(showSidebar ? _panes.Sidebar : 0);
-        ListColumn.Width = new GridLength(list ? _panes.List + (recordIsPage ? sidebarWidth : 0) : 0);
+        ListColumn.Width = new GridLength(list ? _panes.List + (recordIsPage ? hiddenSidebarWidth : 0) : 0);
         DetailColumn.Width = recordIsPage && list
             ? new GridLength(0) : new GridLength(1, GridUnitType.Star);
         Rows.Visibility  = list && !inSettings ? Visibility.Visible   : Visibility.Collapsed;
