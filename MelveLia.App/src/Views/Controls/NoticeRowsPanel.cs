@@ -61,7 +61,7 @@ internal sealed class NoticeRowsPanel : Panel
 
         // Under: the words take the whole width, the controls sit below them.
         words.Measure(new Size(availableSize.Width, height));
-        return new Size(Math.Max(words.DesiredSize.Width, controlsWidth), words.DesiredSize.Height + 2 + controlsHeight);
+        return new Size(Math.Max(words.DesiredSize.Width, controlsWidth), words.DesiredSize.Height + NoticeRows.RowGap + controlsHeight);
     }
 
     protected override Size ArrangeOverride(Size finalSize)
@@ -79,7 +79,7 @@ internal sealed class NoticeRowsPanel : Panel
         if (ControlsUnder)
         {
             words.Arrange(new Rect(0, 0, finalSize.Width, wordsHeight));
-            top = wordsHeight + 2;
+            top = wordsHeight + NoticeRows.RowGap;
         }
         else
         {
