@@ -484,7 +484,7 @@ public sealed partial class ImportPage : Page
             Foreground = AppThemePalette.Brush("DangerBrush"),
             Visibility = Visibility.Collapsed,
         };
-        void ReplaceChanged(object a, RoutedEventArgs b)
+        void ReplaceChanged(object sender, RoutedEventArgs e)
         {
             bool replacing = replaceBox.IsChecked == true;
             replaceNote.Visibility = replacing ? Visibility.Visible : Visibility.Collapsed;
