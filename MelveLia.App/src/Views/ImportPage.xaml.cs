@@ -194,7 +194,7 @@ public sealed partial class ImportPage : Page
     /// </summary>
     private async Task ImportExportFileAsync(string path, string name)
     {
-        if (Array.Exists(HostExtensions, @extension => name.EndsWith(@extension, StringComparison.OrdinalIgnoreCase)))
+        if (Array.Exists(HostExtensions, extension => name.EndsWith(extension, StringComparison.OrdinalIgnoreCase)))
         {
             await ImportThroughHostAsync(path, name);
             return;
