@@ -306,15 +306,15 @@ public sealed partial class ImportPage : Page
     private string StepLine(ImportPhase phase)
     {
         // Without sync there are two steps rather than three.
-        int self = phase switch
+        int step = phase switch
         {
             ImportPhase.Reading => 1,
             ImportPhase.Saving => 2,
             _ => 3,
         };
         if (!Vault.CanSyncNow)
-            return $"Step {Math.Min(self, 2)} of 2: read the file, then seal it into your vault.";
-        return $"Step {self} of 3: read the file, seal it into your vault, then sync to your MelveLia account.";
+            return $"Step {Math.Min(step, 2)} of 2: read the file, then seal it into your vault.";
+        return $"Step {step} of 3: read the file, seal it into your vault, then sync to your MelveLia account.";
     }
 
     private void StopSync_Click(object sender, RoutedEventArgs e)
