@@ -369,12 +369,12 @@ public sealed partial class ImportPage : Page
 
     private void ShowDone(ImportOutcome outcome, string name, string? exportPath, bool fromDatabase, ImportReport report)
     {
-        var files = report.Entries;
+        var entries = report.Entries;
         int fileCount = report.FilesInExport;
 
         // The result explains itself, so an older notice is cleared.
         Vault.ClearNotice();
-        DoneTitleText.Text = $"{Count(outcome.Added)} {VaultImport.Noun(files, outcome.Added)} imported";
+        DoneTitleText.Text = $"{Count(outcome.Added)} {VaultImport.Noun(entries, outcome.Added)} imported";
         DoneSubtitleText.Text = $"From {name}." + (exportPath == null ? "" : DeleteExportIfAsked(exportPath, fileCount, report.Shortened));
 
         IReadOnlyList<string> repeated = [.. report.Repeated, .. outcome.Repeated];
