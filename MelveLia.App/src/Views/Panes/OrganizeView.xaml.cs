@@ -249,7 +249,7 @@ public sealed partial class OrganizeView : UserControl
         UnusedSections.Children.Add(ThresholdPicker());
 
         // Read once while drawing: the conversion should not change under a group being built.
-        long since = Vault.LastUsedSince is { } since1 ? since1.ToUnixTimeSeconds() : 0;
+        long since = Vault.LastUsedSince is { } cutoff ? cutoff.ToUnixTimeSeconds() : 0;
         foreach (var group in OrganizePreview.UnusedGroups(unused))
         {
             var card = OrganizePreview.Describe(group, since);
