@@ -431,23 +431,23 @@ public sealed partial class OrganizeView : UserControl
         // belong to a section named after the tab, headed by the tab's intro text when
         // the page starts with one.
         var sectionHeader = panel.Children.Count > 0 && panel.Children[0] is TextBlock { Tag: null } first ? first : null;
-        var sectionsByButton = new Dictionary<UIElement, (string Name, List<CardView> Cards)>();
+        var sectionsByHeader = new Dictionary<UIElement, (string Name, List<CardView> Cards)>();
         foreach (var child in panel.Children)
         {
             if (child is TextBlock { Tag: string title })
             {
-                sectionsByButton[child] = (title, []);
+                sectionsByHeader[child] = (title, []);
                 continue;
             }
             if (!owned.TryGetValue(child, out var card)) continue;
-            if (sectionsByButton.Count == 0)
+            if (sectionsByHeader.Count == 0)
             {
-                sectionsByButton[sectionHeader ?? panel.Children[0]] = (name, []);
+                sectionsByHeader[sectionHeader ?? panel.Children[0]] = (name, []);
             }
-            sectionsByButton[sectionsByButton.Keys.Last()].Cards.Add(card);
+            sectionsByHeader[sectionsByHeader.Keys.Last()].Cards.Add(card);
         }
 
-        foreach (var (button, (section, cards)) in sectionsByButton)
+        foreach (var (header, (section, cards)) in sectionsByHeader)
         {
             var deciding = cards.Where(c => c.Plan is not null).ToList();
             if (deciding.Count < 2) continue;
@@ -468,7 +468,7 @@ public sealed partial class OrganizeView : UserControl
                     .Select(c => c.Plan!())
                     .ToList()));
             };
-            var index = panel.Children.IndexOf(button);
+            var index = panel.Children.IndexOf(header);
             panel.Children.Insert(index < 0 ? 0 : index + 1, allButton);
             sections.Add((allButton, section, deciding));
         }
