@@ -789,8 +789,8 @@ public sealed partial class OrganizeView : UserControl
             acceptButton.Click += (_, _) =>
             {
                 if (Vault.Busy) return;
-                var id = _cards.TryGetValue(tab, out var cards) ? cards.Where(c => c.Skip is not null).ToList().IndexOf(view) : 0;
-                _focusAfterAccept = (tab, Math.Max(0, id));
+                var index = _cards.TryGetValue(tab, out var cards) ? cards.Where(c => c.Skip is not null).ToList().IndexOf(view) : 0;
+                _focusAfterAccept = (tab, Math.Max(0, index));
                 Vault.AcceptOrganizeAsync(accept!);
             };
         }
