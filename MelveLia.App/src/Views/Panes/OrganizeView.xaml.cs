@@ -678,7 +678,7 @@ public sealed partial class OrganizeView : UserControl
             });
         }
 
-        var changes = new StackPanel { Spacing = 0 };
+        var lines = new StackPanel { Spacing = 0 };
         // Duplicates is the only page that asks a right answer of the user, so its lines are the
         // one place done with RadioButtons: arrow keys move between them, space records the
         // choice, and Accept merge merges into the line arrow keys landed on. Every other page
@@ -696,12 +696,12 @@ public sealed partial class OrganizeView : UserControl
         }
         else
         {
-            body.Children.Add(changes);
+            body.Children.Add(lines);
         }
 
         // Where the "If merged" list is drawn.
-        var actions = new StackPanel { Spacing = 6 };
-        body.Children.Add(actions);
+        var changes = new StackPanel { Spacing = 6 };
+        body.Children.Add(changes);
 
         var outer = new StackPanel { Spacing = 10 };
         outer.Children.Add(body);
@@ -742,7 +742,7 @@ public sealed partial class OrganizeView : UserControl
             Root = root,
             Body = body,
             Status = statusLine,
-            Changes = actions,
+            Changes = changes,
             Accept = acceptButton,
             AcceptText = card.Accept,
             Plan = acceptButton is null ? null : accept,
@@ -779,7 +779,7 @@ public sealed partial class OrganizeView : UserControl
         {
             foreach (var line in card.Lines)
             {
-                changes.Children.Add(Line(view, prefix ? line : line with { Tick = null }));
+                lines.Children.Add(Line(view, prefix ? line : line with { Tick = null }));
             }
         }
         Show(view, card);
