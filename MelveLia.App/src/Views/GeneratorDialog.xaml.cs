@@ -63,8 +63,8 @@ public sealed partial class GeneratorDialog : ContentDialog
     {
         var separator = SeparatorChooser.SelectedItem is ChooserOption option
             && option.Tag is string tag
-            && Enum.TryParse(tag, out PassphraseSeparator parsed) ? (int)parsed : 0;
-        return new PassphraseGenerator.Options((int)LengthSlider.Value, (PassphraseSeparator)separator,
+            && Enum.TryParse(tag, out PassphraseSeparator parsed) ? parsed : 0;
+        return new PassphraseGenerator.Options((int)LengthSlider.Value, separator,
             CapitalizeSwitch.IsOn, AddDigitSwitch.IsOn);
     }
 
