@@ -58,9 +58,9 @@ public static class DialogScrim
   {
     for (DependencyObject? node = scrim; node is not null; node = VisualTreeHelper.GetParent(node))
     {
-      if (node is ContentDialog clothed)
+      if (node is ContentDialog dialog)
       {
-        return clothed;
+        return dialog;
       }
     }
 
