@@ -67,8 +67,7 @@ public sealed partial class WebsiteFieldEditor : UserControl
     /// <summary>Show the rule pill, or hide it while the match is the default.</summary>
     private void ApplyRule()
     {
-        var pill = WebsiteRules.Pill(_rule);
-        if (pill is { } kind)
+        if (WebsiteRules.Pill(_rule) is { } kind)
         {
             RulePill.Kind = kind;
             RulePill.Text = WebsiteRules.Label(_rule);
