@@ -7,7 +7,7 @@ namespace MelveLia.Crypto;
 /// <see cref="MelveliaCore.SyncPlanAsync"/> by dry-running the merge; read from
 /// <see cref="MelveliaCore.SyncPoint"/> for the badge. Computing it mutates nothing -
 /// re-planning gives the same answer - so the headline can never disagree with what
-/// the sync does. Only the self-merging levels from LLD §8.3.
+/// the sync does. Only the self-merging levels.
 /// </summary>
 public sealed record SyncPlan(
     SyncKind Kind,
@@ -19,7 +19,7 @@ public sealed record SyncPlan(
     IReadOnlyList<string> ToDelete,
     IReadOnlyList<string> ToDropLocal,
     IReadOnlyList<string> ToResurrect,
-    // How the keyring's previous-generation slot is rewritten when PutKeyring (LLD.md P2.f).
+    // How the keyring's previous-generation slot is rewritten when PutKeyring.
     RecoveryWrite KeyringRecovery = RecoveryWrite.Keep,
     // Whether this pull should install a remote recovery bundle after the keyring
     // validates. This is explicit so a routine pull cannot invent recovery access
@@ -29,31 +29,31 @@ public sealed record SyncPlan(
     /// <summary>
     /// The ids this device pushed up and the remote has since changed (a move-survival tombstone).
     /// Left off the generated plan languages: a *removal* (like <see cref="ToDropLocal"/>), not a
-    /// new way to write - it adds no lock under <see cref="KnownLevel"/> (docs/move-race.md).
+    /// new way to write - it adds no lock under <see cref="KnownLevel"/>.
     /// </summary>
     public IReadOnlyList<string> ToTakeBack { get; init; } = Array.Empty<string>();
 
     /// <summary>
     /// The revision each <see cref="ToDelete"/> id was observed at, so its tombstone can be
     /// sent back as an expectation. An id absent here is deleted unconditionally. Left off
-    /// the generated plan languages (docs/HLD.md#31) like <see cref="ToTakeBack"/>: a
+    /// the generated plan languages like <see cref="ToTakeBack"/>: a
     /// *removal*, and one per distinct id - not another `remove` that could repeat an id.
     /// </summary>
     public IReadOnlyDictionary<string, int> DeleteRevs { get; init; } =
         new Dictionary<string, int>();
 
-    // Drives the badge's "since you last merged" (LLD §8.3). The core has no sync log - so
+    // Drives the badge's "since you last merged". The core has no sync log - so
     // it can't know what old you'd seen - so it compares the record's own revision against
     // the highest revision it has ever accepted (HWM). Returns false for a fresh device -
     // nothing is "since you last merged" until HWM exists.
     public static bool EditedSinceLastSeen(int remoteRev, int knownRev) =>
         knownRev > 0 && remoteRev > knownRev;
 
-    /// <summary>Versions to push, creations and tombstones alike - the figure the HLD quotes.</summary>
+    /// <summary>Versions to push, creations and tombstones alike .</summary>
     public int PushCount => ToCreate.Count + ToUpdate.Count + ToDelete.Count;
 }
 
-/// <summary>One conditional write, and the remote it expects to find (LLD §8.2).</summary>
+/// <summary>One conditional write, and the remote it expects to find.</summary>
 public sealed record SyncPut(SyncCipherItem Item, long ExpectedRev, SyncCipherItem? Overwrites = null);
 
 /// <summary>

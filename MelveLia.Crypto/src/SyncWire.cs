@@ -22,7 +22,7 @@ public sealed record BatchPutResult(
     [property: JsonPropertyName("id")] string Id,
     [property: JsonPropertyName("result")] string Result);
 
-/// <summary>The self-merging levels a sync can take (LLD §8.3), from nothing to do to both ways.</summary>
+/// <summary>The self-merging levels a sync can take, from nothing to do to both ways.</summary>
 public enum SyncKind { InStep, Pull, Push, Merge }
 
 /// <summary>What a keyring write does to the account's recovery wrap.</summary>
