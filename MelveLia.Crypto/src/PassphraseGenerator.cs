@@ -60,6 +60,7 @@ public static class PassphraseGenerator
         PassphraseSeparator.Period=>".",
         PassphraseSeparator.Space=>" ",
         PassphraseSeparator.None=>"",
+        PassphraseSeparator.Underscore=>"_",
         _=>throw new ArgumentOutOfRangeException(nameof(separator)),
         };
 

@@ -33,7 +33,7 @@ public enum InstanceClaim { Owned, HandOver, Blocked }
 public enum LoginFileState { Ready, WaitingToUpload, Gone, Unreadable }
 public enum AlertSoundVerdict { Play, Quiet, Unknown }
 public enum BreachCheckState { None, Done, Failed }
-public enum PassphraseSeparator { Hyphen, Period, Space, None }
+public enum PassphraseSeparator { Hyphen, Period, Space, None, Underscore }
 public enum ReminderAccountCheck { Same, FirstSeen, SwitchedAccount, NeverLoaded }
 public enum ToastActivationKind { Ignore, SetUp, Press, Open }
 public enum ToastAudio { WindowsSound, Silent }

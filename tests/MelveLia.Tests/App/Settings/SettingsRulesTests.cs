@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using System.Xml.Linq;
 using MelveLia.App;
+using MelveLia.Crypto;
 using MelveLia.App.Views.Panes;
 
 namespace MelveLia.Tests.App.Settings;
@@ -9,15 +10,28 @@ public class SettingsRulesTests
 {
     private static readonly XNamespace X = "http://schemas.microsoft.com/winfx/2006/xaml";
 
-    private static XDocument SettingsXaml([CallerFilePath] string source = "") =>
+    private static XDocument ViewXaml(string file, [CallerFilePath] string source = "") =>
         XDocument.Load(Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source)!, "..", "..", "..", "..",
-            "MelveLia.App", "src", "Views", "Panes", "SettingsView.xaml")));
+            "MelveLia.App", "src", "Views", file)));
+
+    // The generator's separator chooser offers only separators the generator can join words with.
+    [Fact]
+    public void Every_separator_the_generator_offers_joins_the_words()
+    {
+        var chooser = ViewXaml("GeneratorDialog.xaml").Descendants().Single(e => (string?)e.Attribute(X + "Name") == "SeparatorChooser");
+        foreach (var tag in chooser.Elements().Select(e => (string)e.Attribute("Tag")!))
+        {
+            Assert.True(Enum.TryParse(tag, out PassphraseSeparator separator), tag);
+            Assert.Contains(PassphraseGenerator.SeparatorText(separator),
+                PassphraseGenerator.Generate(new PassphraseGenerator.Options(4, separator, false, false)));
+        }
+    }
 
     // The search opens a row's page and brings the row into view by its name (SettingsView.Open).
     [Fact]
     public void Every_searchable_row_is_named_on_its_own_page()
     {
-        var named = SettingsXaml().Descendants().Where(e => e.Attribute(X + "Name") is not null)
+        var named = ViewXaml(Path.Combine("Panes", "SettingsView.xaml")).Descendants().Where(e => e.Attribute(X + "Name") is not null)
             .ToDictionary(e => (string)e.Attribute(X + "Name")!);
         foreach (var row in SettingsMenu.Rows)
         {
